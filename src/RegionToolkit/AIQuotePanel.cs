@@ -434,7 +434,7 @@ namespace RegionToolkit
                     var json = JsonConvert.SerializeObject(requestData);
                     var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync("https://quote-service.example/api/chat.php", content);
+                    var response = await client.PostAsync(ServiceUrl.Resolve("https://quote-service.example/api/chat.php"), content);
                     var responseJson = await response.Content.ReadAsStringAsync();
 
                     var responseObj = JsonConvert.DeserializeObject<ChatResponseWrapper>(responseJson);
@@ -750,7 +750,7 @@ namespace RegionToolkit
                     var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                     Debug.WriteLine("开始发送HTTP请求到: https://quote-service.example/api/generate_quote.php");
-                    var response = await client.PostAsync("https://quote-service.example/api/generate_quote.php", content);
+                    var response = await client.PostAsync(ServiceUrl.Resolve("https://quote-service.example/api/generate_quote.php"), content);
                     Debug.WriteLine($"HTTP响应状态码: {response.StatusCode}");
                     
                     var responseJson = await response.Content.ReadAsStringAsync();

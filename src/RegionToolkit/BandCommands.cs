@@ -224,9 +224,9 @@ namespace RegionToolkit
                             // 如果进行了坐标转换，将创建的面域转换回原始位置
                             if (isLargeCoordinate && regions != null && regions.Count > 0)
                             {
-                                foreach (Region region in regions)
+                                foreach (Region loopRegion in regions)
                                 {
-                                    region.TransformBy(transformBack);
+                                    loopRegion.TransformBy(transformBack);
                                 }
                                 ed.WriteMessage("\n第 {0} 条曲线：坐标转换完成，面域已转换到原始位置。", i + 1);
                             }

@@ -24,7 +24,7 @@ namespace RegionToolkit
                     var payload = new { question };
                     var json = JsonConvert.SerializeObject(payload);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
-                    var response = await client.PostAsync("https://quote-service.example/api/generate_quote.php", content);
+                    var response = await client.PostAsync(ServiceUrl.Resolve("https://quote-service.example/api/generate_quote.php"), content);
                     var respJson = await response.Content.ReadAsStringAsync();
 
                     dynamic obj = JsonConvert.DeserializeObject(respJson);

@@ -35,7 +35,7 @@ namespace RegionToolkit
         private const int OFFLINE_GRACE_DAYS = 7;
 
         // API配置
-        private const string API_URL = "https://pelnolin.example/api/activate.php";
+        private static readonly string API_URL = ServiceUrl.Resolve("https://pelnolin.example/api/activate.php");
         private const string WECHAT_ACCOUNT = "fensalix";
 
         #region 公共属性

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 namespace RegionToolkit
 {

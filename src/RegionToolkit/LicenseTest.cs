@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 namespace RegionToolkit
 {

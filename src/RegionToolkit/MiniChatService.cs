@@ -25,7 +25,7 @@ namespace RegionToolkit
                 {
                     new System.Collections.Generic.KeyValuePair<string,string>("prompt", prompt)
                 });
-                HttpResponseMessage resp = await _cli.PostAsync("https://chat-service.example/api/chat.php", form);
+                HttpResponseMessage resp = await _cli.PostAsync(ServiceUrl.Resolve("https://chat-service.example/api/chat.php"), form);
                 string txt = await resp.Content.ReadAsStringAsync();
                 dynamic j = JsonConvert.DeserializeObject(txt);
                 // A reply nested under data takes precedence over a top-level reply; if neither is

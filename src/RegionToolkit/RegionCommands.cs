@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using System.Text;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
+using Region = Autodesk.AutoCAD.DatabaseServices.Region;
 
 namespace RegionToolkit
 {
@@ -768,7 +769,7 @@ namespace RegionToolkit
 		                client.Timeout = TimeSpan.FromSeconds(10);
 		                var json = Newtonsoft.Json.JsonConvert.SerializeObject(info);
 		                var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-		                var response = await client.PostAsync("https://quote-service.example/api/generate_quote.php", content);
+		                var response = await client.PostAsync(ServiceUrl.Resolve("https://quote-service.example/api/generate_quote.php"), content);
 		                var responseJson = await response.Content.ReadAsStringAsync();
 		                // 从子线程安全地更新UI - 使用ExecuteInApplicationContext
 		                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInApplicationContext((o) =>

@@ -3041,7 +3041,7 @@ namespace RegionToolkit
                     string json = JsonConvert.SerializeObject(requestData);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync("https://pelnolin.com/api/generate_quote.php", content);
+                    var response = await client.PostAsync(ServiceUrl.Resolve("https://pelnolin.com/api/generate_quote.php"), content);
                     var responseJson = await response.Content.ReadAsStringAsync();
                     // A body that is not JSON throws during deserialization and is reported as a
                     // network failure.

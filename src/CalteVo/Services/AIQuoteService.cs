@@ -22,7 +22,7 @@ namespace CalteVo.Services
                     string json = JsonConvert.SerializeObject(info);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync("https://quote-api.example/api/generate_quote.php", content);
+                    var response = await client.PostAsync(RegionToolkit.ServiceUrl.Resolve("https://quote-api.example/api/generate_quote.php"), content);
                     string resJson = await response.Content.ReadAsStringAsync();
 
                     var wrapper = JsonConvert.DeserializeObject<QuoteResponseWrapper>(resJson);
