@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using AutoCADHost;
+using Xunit;
+using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RegionToolkit.Tests
+{
+    /// <summary>The host program with the plug-in loaded, run on one UI thread for the whole test run.</summary>
+    public class HostFixture : IDisposable
+    {
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        private static readonly Thread UiThread;
+
+        static HostFixture()
+        {
+            var started = new ManualResetEventSlim();
+            UiThread = new Thread(() =>
+            {
+                Host.InputEnded = true;
+                Host.Start(typeof(RegionCommands).Assembly);
+                started.Set();
+                while (true)
+                {
+                    if (Work.TryTake(out var action, 10)) action();
+                    Application.DoEvents();
+                }
+            }) { IsBackground = true };
+            UiThread.SetApartmentState(ApartmentState.STA);
+            UiThread.Start();
+            started.Wait();
+        }
+
+        /// <summary>Runs f on the host's UI thread and waits for it.</summary>
+        public static T Ui<T>(Func<T> f)
+        {
+            T result = default(T);
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Work.Add(() => { try { result = f(); } catch (Exception ex) { error = ex; } finally { done.Set(); } });
+                if (!done.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("the host's UI thread did not answer");
+            }
+            if (error != null) throw new AggregateException(error);
+            return result;
+        }
+
+        public static void Ui(Action a) => Ui(() => { a(); return 0; });
+
+        public void Dispose() { }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture> { }
+
+    /// <summary>Each test starts from an empty model space.</summary>
+    [Collection("host")]
+    public abstract class HostTest
+    {
+        protected HostTest()
+        {
+            HostFixture.Ui(() =>
+            {
+                Host.Run();
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    foreach (ObjectId id in (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead))
+                        tr.GetObject(id, OpenMode.ForWrite).Erase();
+                    tr.Commit();
+                }
+            });
+        }
+
+        protected static Database Db => CoreApp.DocumentManager.MdiActiveDocument.Database;
+
+        /// <summary>Types the lines into the host and returns what it printed.</summary>
+        protected static string Run(params string[] lines) => HostFixture.Ui(() => Host.Run(lines));
+
+        /// <summary>The entities of model space of type T, read in a transaction of their own.</summary>
+        protected static List<T> Entities<T>() where T : Entity => HostFixture.Ui(() =>
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var list = ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                    .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
+                tr.Commit();
+                return list;
+            }
+        });
+
+        /// <summary>Draws a closed polyline through the points with the host's PLINE and returns its handle.</summary>
+        protected static string Rectangle(double x, double y, double w, double h)
+        {
+            Run("PLINE", $"{x},{y}", $"{x + w},{y}", $"{x + w},{y + h}", $"{x},{y + h}", "C");
+            return Entities<Polyline>().Last().Handle.ToString();
+        }
+    }
+}
