@@ -66,6 +66,7 @@ namespace RegionToolkit.Tests
     {
         protected HostTest()
         {
+            Unlicensed();
             HostFixture.Ui(() =>
             {
                 Host.Run();
@@ -94,6 +95,16 @@ namespace RegionToolkit.Tests
                 return list;
             }
         });
+
+        /// <summary>Puts LicenseChecker into the state a successful activation leaves (status, code, expiry, features).</summary>
+        protected static void Licensed(string features = "Area,Length,Query")
+        {
+            LicenseChecker.UpdateStatus(LicenseStatus.Valid, "TEST-CODE", DateTime.Now.AddDays(30));
+            typeof(LicenseChecker).GetMethod("ParseFeatures", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { features });
+        }
+
+        protected static void Unlicensed() => LicenseChecker.UpdateStatus(LicenseStatus.NotLicensed);
 
         /// <summary>Draws a closed polyline through the points with the host's PLINE and returns its handle.</summary>
         protected static string Rectangle(double x, double y, double w, double h)
