@@ -84,6 +84,39 @@ namespace RegionToolkit.Tests
         /// <summary>Types the lines into the host and returns what it printed.</summary>
         protected static string Run(params string[] lines) => HostFixture.Ui(() => Host.Run(lines));
 
+        /// <summary>
+        /// Types the lines while answering every modal dialog they open (a MessageBox or a form): answer gets the
+        /// dialog on the UI thread, may fill it in, and returns the result that closes it. The output holds each
+        /// dialog's text as "[对话框] ...".
+        /// </summary>
+        protected static string RunAnswering(Func<Form, DialogResult> answer, params string[] lines) => HostFixture.Ui(() =>
+        {
+            var seen = new HashSet<Form>();
+            var texts = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!form.Modal || !seen.Add(form)) continue;
+                    texts.Add("[对话框] " + DialogText(form));
+                    form.DialogResult = answer(form);
+                }
+            };
+            timer.Start();
+            try { return Host.Run(lines) + "\n" + string.Join("\n", texts); }
+            finally { timer.Dispose(); }
+        });
+
+        /// <summary>A MessageBox's caption and message, or a form's caption and the texts of its controls.</summary>
+        protected static string DialogText(Form form)
+        {
+            var message = form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            if (message != null) return form.Text + "：" + message.GetValue(form);
+            IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+            return form.Text + "：" + string.Join(" ", All(form).Select(c => c.Text).Where(t => !string.IsNullOrEmpty(t)));
+        }
+
         /// <summary>The entities of model space of type T, read in a transaction of their own.</summary>
         protected static List<T> Entities<T>() where T : Entity => HostFixture.Ui(() =>
         {

@@ -14,5 +14,6 @@ namespace RegionToolkit.Tests
             Assert.Contains("已成功创建 1 个面域", output);
             Assert.Equal(500000, Entities<Region>().Single().Area, 6);
         }
+
     }
 }
