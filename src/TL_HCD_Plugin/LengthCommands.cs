@@ -10,14 +10,30 @@ namespace TL_HCD_Plugin
     public class LengthCommands
     {
         /// <summary>
-        /// Set only while TL_HCD is waiting for its own PLINE, so the handlers ignore PLINE runs
+        /// Set only while TL_HCD or TL_HMJ is waiting for its own PLINE, so the handlers ignore PLINE runs
         /// started for any other reason.
         /// </summary>
         private static bool s_waitingForPline;
 
+        /// <summary>True when the PLINE was started by TL_HMJ (area), false for TL_HCD (length).</summary>
+        private static bool s_area;
+        private static string Tag => s_area ? "TL_HMJ" : "TL_HCD";
+
         // ========= 命令入口 =========
         [CommandMethod("TL_HCD", CommandFlags.Modal)]
         public void TL_HCD()
+        {
+            StartPline(false, "\n[TL_HCD] 请按提示绘制多段线，右键/Enter 结束。");
+        }
+
+        // ========= 画面积：闭合多段线的面积写入 TL_HMJ =========
+        [CommandMethod("TL_HMJ", CommandFlags.Modal)]
+        public void TL_HMJ()
+        {
+            StartPline(true, "\n[TL_HMJ] 请按提示绘制闭合多段线，输入 C 闭合。");
+        }
+
+        private static void StartPline(bool area, string hint)
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
             var ed = doc.Editor;
@@ -31,7 +47,8 @@ namespace TL_HCD_Plugin
             doc.CommandFailed += OnCommandTerminated;
 
             s_waitingForPline = true;
-            ed.WriteMessage("\n[TL_HCD] 请按提示绘制多段线，右键/Enter 结束。");
+            s_area = area;
+            ed.WriteMessage(hint);
 
             // 先取消可能正在运行的命令，再发送 PLINE
             const string seq = "\u0003\u0003_.PLINE ";
@@ -49,6 +66,8 @@ namespace TL_HCD_Plugin
             if (!string.Equals(e.GlobalCommandName, "PLINE", StringComparison.OrdinalIgnoreCase)) return;
 
             var ed = doc.Editor;
+            string defaultName = s_area ? "未命名面积" : "未命名长度线";
+            string app = s_area ? "TL_HMJ" : "LENGTH_DRAW";
 
             try
             {
@@ -56,26 +75,26 @@ namespace TL_HCD_Plugin
                 var pso = new PromptStringOptions("\n请输入该多段线名称（直接回车使用默认名称）：")
                 {
                     AllowSpaces = true,
-                    DefaultValue = "未命名长度线",
+                    DefaultValue = defaultName,
                     UseDefaultValue = true
                 };
                 var namePr = ed.GetString(pso);
                 // A cancelled or empty reply falls back to the default name, so every branch
                 // continues with a non-empty name.
                 string name = namePr.Status == PromptStatus.OK ? 
-                    (string.IsNullOrWhiteSpace(namePr.StringResult) ? "未命名长度线" : namePr.StringResult) : 
-                    "未命名长度线";
+                    (string.IsNullOrWhiteSpace(namePr.StringResult) ? defaultName : namePr.StringResult) : 
+                    defaultName;
                 
                 if (namePr.Status != PromptStatus.OK)
                 {
-                    ed.WriteMessage("\n[TL_HCD] 使用默认名称：未命名长度线");
+                    ed.WriteMessage("\n[{0}] 使用默认名称：{1}", Tag, defaultName);
                 }
 
                 // 选取最后一个对象
                 var ssPr = ed.SelectLast();
                 if (ssPr.Status != PromptStatus.OK || ssPr.Value == null || ssPr.Value.Count == 0)
                 {
-                    ed.WriteMessage("\n[TL_HCD] 未获取到刚绘制的对象。");
+                    ed.WriteMessage("\n[{0}] 未获取到刚绘制的对象。", Tag);
                     return;
                 }
 
@@ -94,7 +113,7 @@ namespace TL_HCD_Plugin
 
                         if (ent is Polyline pl)
                         {
-                            totalLen += pl.Length;
+                            totalLen += s_area ? pl.Area : pl.Length;
                         }
                         else if (ent is Curve cv) // 兼容 Arc/Line/Spline 等
                         {
@@ -112,13 +131,13 @@ namespace TL_HCD_Plugin
 
                 // totalLen adds up all selected curves; when the selection holds one entity this
                 // is just its own length.
-                ed.WriteMessage("\n[TL_HCD] 名称：{0}，长度：{1:F3}", name, totalLen);
+                ed.WriteMessage("\n[{0}] 名称：{1}，{2}：{3:F3}", Tag, name, s_area ? "面积" : "长度", totalLen);
 
                 // 将名称与长度写入 XData
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     // 确保注册应用程序
-                    EnsureRegApp(db, "LENGTH_DRAW");
+                    EnsureRegApp(db, app);
                     
                     // 为每个选中的实体添加XData
                     var ss = ssPr.Value;
@@ -129,14 +148,14 @@ namespace TL_HCD_Plugin
                         if (ent == null) continue;
                         
                         using (var rb = new ResultBuffer(
-                            new TypedValue(1001, "LENGTH_DRAW"),
+                            new TypedValue(1001, app),
                             new TypedValue(1000, name),
                             new TypedValue(1040, totalLen)
                         ))
                         {
-                            // Setting XData replaces this entity's LENGTH_DRAW group with these
-                            // three values: the app name (1001), the name string (1000) and the
-                            // total length as a real (1040).
+                            // Setting XData replaces this entity's LENGTH_DRAW (or TL_HMJ) group with
+                            // these three values: the app name (1001), the name string (1000) and the
+                            // total length (or area) as a real (1040).
                             ent.XData = rb;
                         }
                     }
@@ -150,17 +169,17 @@ namespace TL_HCD_Plugin
                     if (panel != null)
                     {
                         panel.RefreshData();
-                        ed.WriteMessage("\n[TL_HCD] 数据已添加到RegionPanel中，请查看面板");
+                        ed.WriteMessage("\n[{0}] 数据已添加到RegionPanel中，请查看面板", Tag);
                     }
                 }
                 catch (System.Exception panelEx)
                 {
-                    ed.WriteMessage("\n[TL_HCD] 刷新面板时出错：{0}，但长度数据已保存", panelEx.Message);
+                    ed.WriteMessage("\n[{0}] 刷新面板时出错：{1}，但{2}数据已保存", Tag, panelEx.Message, s_area ? "面积" : "长度");
                 }
             }
             catch (System.Exception ex)
             {
-                ed.WriteMessage("\n[TL_HCD] 发生错误：{0}", ex.Message);
+                ed.WriteMessage("\n[{0}] 发生错误：{1}", Tag, ex.Message);
             }
             finally
             {
@@ -200,7 +219,7 @@ namespace TL_HCD_Plugin
             try
             {
                 var ed = doc.Editor;
-                ed.WriteMessage("\n[TL_HCD] 绘制已取消或失败。");
+                ed.WriteMessage("\n[{0}] 绘制已取消或失败。", Tag);
             }
             finally
             {
