@@ -31,6 +31,7 @@ namespace RegionToolkit
             // stays unless the caller's transaction is aborted.
             AddSoftPointerToDict(tr, region, RecName, hatch.ObjectId);   // Region → Hatch
             AddSoftPointerToDict(tr, hatch, RecName, region.ObjectId);   // Hatch → Region
+            jw_auto_tool_v7.RegionHatchBinder.BindRegionToHatch(db, tr, hatch, region);   // SELECTREGIONBYHATCH 读取的 RegionLinker XData
         }
 
         /// <summary>读出某 Region 绑定的所有 Hatch ObjectId（可能 0/1/N）。</summary>
