@@ -359,11 +359,8 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 var s = Ask(options.Message);
                 if (s == null) return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null, Point3d.Origin);
-                if (s.Trim().Length == 0)
-                {
-                    if (options.AllowNone) return new PromptEntityResult(PromptStatus.None, ObjectId.Null, Point3d.Origin);
-                    continue;
-                }
+                // Enter ends the prompt: None where the options allow it, otherwise Error (AutoCAD's null-input reply)
+                if (s.Trim().Length == 0) return new PromptEntityResult(options.AllowNone ? PromptStatus.None : PromptStatus.Error, ObjectId.Null, Point3d.Origin);
                 var kw = options.Keywords.Match(s.Trim());
                 if (kw != null) return new PromptEntityResult(PromptStatus.Keyword, ObjectId.Null, Point3d.Origin, kw.GlobalName);
                 var id = ParseEntity(s);
