@@ -60,16 +60,15 @@ namespace RegionNamePlugin
             for (int i = 0; i < PredefinedNames.Length; i++)
                 ed.WriteMessage($"\n  {i + 1}. {PredefinedNames[i]}");
 
-            // The {0} placeholder is filled with the list length later; with 8 names the prompt
-            // reads 1-8.
-            PromptIntegerOptions pio = new PromptIntegerOptions("\n输入编号 (1-{0}) 或 0 自定义名称: ");
+            // The {0} placeholder is filled with the list length; with 8 names the prompt reads 1-8.
+            PromptIntegerOptions pio = new PromptIntegerOptions(string.Format("\n输入编号 (1-{0}) 或 0 自定义名称: ", PredefinedNames.Length));
             pio.AllowNone = false;
             pio.AllowZero = true;
             pio.LowerLimit = 0;
             pio.UpperLimit = PredefinedNames.Length;
-            // Only the formatted message string is passed, so the limits and zero settings on pio
-            // are not applied; a value outside 0 to the list length reaches the index below.
-            PromptIntegerResult pir = ed.GetInteger(string.Format(pio.Message, PredefinedNames.Length));
+            // The options are passed whole, so a value outside 0 to the list length is refused and
+            // asked again.
+            PromptIntegerResult pir = ed.GetInteger(pio);
             if (pir.Status != PromptStatus.OK) return;
 
             string chosen;
@@ -81,8 +80,7 @@ namespace RegionNamePlugin
             }
             else
             {
-                // Entry 1 maps to index 0; a value above the list length throws
-                // IndexOutOfRangeException.
+                // Entry 1 maps to index 0.
                 chosen = PredefinedNames[pir.Value - 1];
             }
 
