@@ -1,0 +1,145 @@
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Xunit;
+using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace RegionToolkit.Tests
+{
+    /// <summary>The commands of CadToWpsPlugin, RegionNamePlugin, WelraVik, YourPluginNamespace and jw_auto_tool_v7.</summary>
+    public class PluginFolderCommandTests : HostTest
+    {
+        private static void Line(string from, string to) => StandaloneCommandTests.Line(from, to);
+
+        private static string NamedRegion(params string[] answers)
+        {
+            Rectangle(0, 0, 2000, 1000);
+            Run("SafeRegion", "L", "");
+            return Run(new[] { "NAMEREGION", "L" }.Concat(answers).ToArray());
+        }
+
+        private static LayerTableRecord Layer0() => HostFixture.Ui(() =>
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+                return (LayerTableRecord)tr.GetObject(((LayerTable)tr.GetObject(Db.LayerTableId, OpenMode.ForRead))["0"], OpenMode.ForRead);
+        });
+
+        [Fact]
+        public void GrayAllEntitiesGreysAndBacksUpColoursThatUngrayAllEntitiesRestores()
+        {
+            Line("0,0", "10,0");
+            var id = Entities<Line>().Single().ObjectId;
+            HostFixture.Ui(() =>
+            {
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    ((Entity)tr.GetObject(id, OpenMode.ForWrite)).ColorIndex = 1;
+                    tr.Commit();
+                }
+            });
+            Run("GRAYALLENTITIES", "GRAYALLENTITIES");
+            var line = Entities<Line>().Single();
+            Assert.Equal(256, line.ColorIndex);
+            Assert.Equal(new object[] { "CAD2WPS_GRAY_BACKUP", (short)1 }, line.XData.AsArray().Select(tv => tv.Value));
+            Assert.Equal(8, Layer0().Color.ColorIndex);
+
+            Run("UNGRAYALLENTITIES");
+            line = Entities<Line>().Single();
+            Assert.Equal(1, line.ColorIndex);
+            Assert.Null(line.XData);
+            Assert.Equal(7, Layer0().Color.ColorIndex);
+        }
+
+        [Fact]
+        public void NameRegionWritesTheChosenNameAndSelectRegionByNameSumsTheArea()
+        {
+            var output = NamedRegion("2");
+            Assert.Contains("已写入名称：600*300*50芝麻灰荔枝面花岗岩", output);
+            Assert.Equal("600*300*50芝麻灰荔枝面花岗岩", Entities<Region>().Single().GetXDataForApplication("REGION_NAME").AsArray()[1].Value);
+            Assert.Contains("共选中 1 个面域，名称 = [600*300*50芝麻灰荔枝面花岗岩]，总面积 = 2.00 m²",
+                Run("SELECTREGIONBYNAME", "600*300*50芝麻灰荔枝面花岗岩"));
+        }
+
+        [Fact]
+        public void NameRegionAsksAgainOutsideTheListTakesACustomNameAndRefusesOtherObjects()
+        {
+            Assert.Contains("值必须在 0 和 8 之间。", NamedRegion("9", "0", "我的面域"));
+            Assert.Equal("我的面域", Entities<Region>().Single().GetXDataForApplication("REGION_NAME").AsArray()[1].Value);
+
+            Run("CIRCLE", "0,0", "10");
+            Assert.Contains("对象必须是 REGION", Run("NAMEREGION", "L", "ESC"));
+            Assert.Contains("未找到名称为 [600*300*50芝麻白荔枝面花岗岩] 的面域。", Run("SELECTREGIONBYNAME", "600*300*50芝麻白荔枝面花岗岩"));
+        }
+
+        [Fact]
+        public void XDataHasAndDumpReportTheApplicationsAndValues()
+        {
+            NamedRegion("1");
+            Assert.Contains("[XData] 存在。RegApp = REGION_NAME", Run("TL_XDATA_HAS", "L"));
+            var dump = Run("TL_XDATA_DUMP", "L");
+            Assert.Contains("[RegApp] REGION_NAME", dump);
+            Assert.Contains("(1000) AsciiString = 600*300*50芝麻白荔枝面花岗岩", dump);
+            Line("0,0", "1,0");
+            Assert.Contains("[XData] 没有任何 XData。", Run("TL_XDATA_HAS", "L"));
+            Assert.Contains("无 XData。", Run("TL_XDATA_DUMP", "L"));
+        }
+
+        [Fact]
+        public void CushionAndFoundationExtrudeTheOutlineToVolumeAreaTimesHeight()
+        {
+            var outline = Rectangle(0, 0, 1000, 500);
+            Assert.Contains("垫层模型已创建。", Run("M-CUSHION", outline, "100"));
+            Assert.Contains("基础模型已创建", Run("M-FOUNDATION", outline, "300", "100"));
+            var solids = Entities<Solid3d>();
+            Assert.Equal(new[] { 500000.0 * 100, 500000.0 * 300 }, solids.Select(s => s.Volume));
+            Assert.Equal(100, solids[1].GeometricExtents.MinPoint.Z, 6);
+            Assert.Empty(Entities<Region>());
+        }
+
+        [Fact]
+        public void CushionRefusesAnythingButAPolylineOrRegion()
+        {
+            Line("0,0", "10,0");
+            Assert.Contains("必须选择闭合轮廓！", Run("M-CUSHION", "L", "ESC"));
+            Assert.Empty(Entities<Solid3d>());
+        }
+
+        [Fact]
+        public void CopySelectedInPlaceCopiesSnapsTheEndsTogetherAndJoinsThem()
+        {
+            Line("0,0", "1000,0"); Line("1030,20", "1030,500"); Line("1000,520", "0,520");
+            var output = Run("CopySelectedInPlace", "ALL", "", "");
+            Assert.Contains("共处理 3 个对象，执行了 3 次对齐操作。", output);
+            Assert.Equal(3, Entities<Line>().Count);
+            var joined = Entities<Polyline>().Single();
+            Assert.Equal(2480, joined.Length, 6);
+            Assert.Equal(480, joined.EndPoint.Y, 6);
+        }
+
+        [Fact]
+        public void CopySelectedInPlaceMovesTheOriginalsOnNAndSaysSoOnEsc()
+        {
+            Assert.Contains("请选择要复制的对象。", Run("CopySelectedInPlace", "ESC"));
+            Line("0,0", "1000,0"); Line("1030,20", "1030,500");
+            Run("CopySelectedInPlace", "ALL", "", "N");
+            Assert.Empty(Entities<Line>());
+            Assert.Equal(1480, Entities<Polyline>().Single().Length, 6);
+        }
+
+        [Fact]
+        public void PickRegionByFaceSelectsTheRegionBehindThePickedSolid()
+        {
+            Run("CIRCLE", "0,0", "100", "CIRCLE2REG", "L", "", "是");
+            var region = Entities<Region>().Single().ObjectId;
+            Assert.Contains("已通过实体拾取反选 Region", Run("PickRegionByFace", "ALL", "", "L"));
+            Assert.Empty(Entities<Solid3d>());
+            Assert.Equal(new[] { region }, HostFixture.Ui(() => CoreApp.DocumentManager.MdiActiveDocument.Editor.SelectImplied().Value.GetObjectIds()));
+        }
+
+        [Fact]
+        public void PickRegionByFaceTakesOnlyASolid()
+        {
+            Run("CIRCLE", "0,0", "100", "CIRCLE2REG", "L", "", "");
+            Assert.Contains("必须选择实体！", Run("PickRegionByFace", "ALL", "", Entities<Region>().Single().Handle.ToString(), "ESC"));
+        }
+    }
+}
