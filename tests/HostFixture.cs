@@ -22,10 +22,16 @@ namespace RegionToolkit.Tests
         static HostFixture()
         {
             var started = new ManualResetEventSlim();
+            var printed = new System.Text.StringBuilder();
             UiThread = new Thread(() =>
             {
                 Host.InputEnded = true;
+                Action<string> record = t => printed.Append(t);
+                Host.Printed += record;
                 Host.Start(typeof(RegionCommands).Assembly);
+                // the first Idle schedules start-up commands on timers (REGIONPANEL after 800 ms): let them run before any test
+                for (var until = DateTime.Now.AddSeconds(1.5); DateTime.Now < until; Thread.Sleep(10)) Host.Run();
+                Host.Printed -= record;
                 started.Set();
                 while (true)
                 {
@@ -36,7 +42,11 @@ namespace RegionToolkit.Tests
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.Start();
             started.Wait();
+            StartOutput = printed.ToString();
         }
+
+        /// <summary>What the host printed from its start until the commands the plug-in scheduled at start had run.</summary>
+        public static string StartOutput { get; private set; }
 
         /// <summary>Runs f on the host's UI thread and waits for it.</summary>
         public static T Ui<T>(Func<T> f)
@@ -89,7 +99,10 @@ namespace RegionToolkit.Tests
         /// dialog on the UI thread, may fill it in, and returns the result that closes it. The output holds each
         /// dialog's text as "[对话框] ...".
         /// </summary>
-        protected static string RunAnswering(Func<Form, DialogResult> answer, params string[] lines) => HostFixture.Ui(() =>
+        protected static string RunAnswering(Func<Form, DialogResult> answer, params string[] lines) => Answering(answer, () => Host.Run(lines));
+
+        /// <summary>Does act on the UI thread (a click on a palette, then Host.Run for what it sends) answering dialogs as RunAnswering does.</summary>
+        protected static string Answering(Func<Form, DialogResult> answer, Func<string> act) => HostFixture.Ui(() =>
         {
             var seen = new HashSet<Form>();
             var texts = new List<string>();
@@ -104,7 +117,7 @@ namespace RegionToolkit.Tests
                 }
             };
             timer.Start();
-            try { return Host.Run(lines) + "\n" + string.Join("\n", texts); }
+            try { return act() + "\n" + string.Join("\n", texts); }
             finally { timer.Dispose(); }
         });
 
