@@ -53,7 +53,7 @@ namespace RegionToolkit.Tests
                 var command = ((string)typeof(MyCommands.RibbonCommandHandler).GetField("_command", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(b.CommandHandler));
                 Assert.Contains("命令: " + command, output);
                 Assert.DoesNotContain("出错", output);
-                if (command != "TL_HMJ") Assert.DoesNotContain("未知命令", output);   // TL_HMJ comes with the takeoff part (another branch)
+                Assert.DoesNotContain("未知命令", output);
             }
         }
     }
