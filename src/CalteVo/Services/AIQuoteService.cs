@@ -40,9 +40,7 @@ namespace CalteVo.Services
         {
             try
             {
-                var task = SendQuoteRequestAsync(info);
-                // Waits at most 30 seconds; after a timeout the task keeps running but its result
-                // is discarded and null is returned.
+                var task = Task.Run(() => SendQuoteRequestAsync(info));
                 task.Wait(TimeSpan.FromSeconds(30));
 
                 return task.IsCompleted ? task.Result : null;
