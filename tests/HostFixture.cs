@@ -89,7 +89,13 @@ namespace RegionToolkit.Tests
         /// dialog on the UI thread, may fill it in, and returns the result that closes it. The output holds each
         /// dialog's text as "[对话框] ...".
         /// </summary>
-        protected static string RunAnswering(Func<Form, DialogResult> answer, params string[] lines) => HostFixture.Ui(() =>
+        protected static string RunAnswering(Func<Form, DialogResult> answer, params string[] lines) => Answering(answer, () => Host.Run(lines));
+
+        /// <summary>
+        /// Does act on the UI thread answering every modal dialog as RunAnswering does, then goes on answering until
+        /// done() holds (at most 30 s), for work that continues after act returns (an awaited request).
+        /// </summary>
+        protected static string Answering(Func<Form, DialogResult> answer, Func<string> act, Func<bool> done = null) => HostFixture.Ui(() =>
         {
             var seen = new HashSet<Form>();
             var texts = new List<string>();
@@ -104,7 +110,13 @@ namespace RegionToolkit.Tests
                 }
             };
             timer.Start();
-            try { return Host.Run(lines) + "\n" + string.Join("\n", texts); }
+            try
+            {
+                var printed = act();
+                for (var end = DateTime.Now.AddSeconds(30); done != null && !done() && DateTime.Now < end; Thread.Sleep(10))
+                    Application.DoEvents();
+                return printed + "\n" + string.Join("\n", texts);
+            }
             finally { timer.Dispose(); }
         });
 
