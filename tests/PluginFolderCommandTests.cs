@@ -96,6 +96,17 @@ namespace RegionToolkit.Tests
         }
 
         [Fact]
+        public void CushionAndFoundationAlsoTakeARegionOutline()
+        {
+            Rectangle(0, 0, 1000, 500);
+            Run("SafeRegion", "L", "");
+            var region = Entities<Region>().Single().Handle.ToString();
+            Assert.Contains("垫层模型已创建。", Run("M-CUSHION", region, "100"));
+            Assert.Contains("基础模型已创建", Run("M-FOUNDATION", region, "300", "100"));
+            Assert.Equal(new[] { 500000.0 * 100, 500000.0 * 300 }, Entities<Solid3d>().Select(s => s.Volume));
+        }
+
+        [Fact]
         public void CushionRefusesAnythingButAPolylineOrRegion()
         {
             Line("0,0", "10,0");

@@ -47,8 +47,8 @@ namespace YourPluginNamespace
                 }
                 else
                 {
-                    // A selected Region is itself passed as the curve input to CreateFromCurves.
-                    curves.Add(ent);
+                    // A selected Region is exploded into its boundary curves, which CreateFromCurves accepts.
+                    ent.Explode(curves);
                 }
                 var regs = Region.CreateFromCurves(curves);
                 if (regs.Count == 0)
@@ -134,7 +134,7 @@ namespace YourPluginNamespace
                 // The same explode-then-build step as M-CUSHION; it assumes the outline sits at
                 // the cushion's base level.
                 if (ent is Polyline pl) pl.Explode(crvs);
-                else crvs.Add(ent);
+                else ent.Explode(crvs);
 
                 var regs = Region.CreateFromCurves(crvs);
                 if (regs.Count == 0)
