@@ -8,12 +8,12 @@ using Xunit;
 
 namespace RegionToolkit.Tests
 {
-    /// <summary>The quantity palette (图量大师), used through its grids, buttons and menus, and the commands that drive it.</summary>
+    /// <summary>The quantity palette, used through its grids, buttons and menus, and the commands that drive it.</summary>
     public class RegionPanelTests : HostTest
     {
         public RegionPanelTests() => Run("SETUNITM", "SETDETAILALL");
 
-        private static Form Palette => Application.OpenForms.Cast<Form>().Single(f => f.Text == "图量大师");
+        internal static Form Palette => Application.OpenForms.Cast<Form>().Single(f => All(f).Any(c => c.GetType().Name == "RegionPanel"));
         private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         /// <summary>The summary grid (five columns) or the detail grid (four).</summary>

@@ -17,7 +17,7 @@ namespace RegionToolkit.Tests
         {
             Assert.DoesNotContain("Initialize 失败", HostFixture.StartOutput);
             Assert.Contains("命令: REGIONPANEL", HostFixture.StartOutput);   // scheduled on the first Idle
-            Assert.True(HostFixture.Ui(() => Application.OpenForms.Cast<Form>().Single(f => f.Text == "图量大师").Visible));
+            Assert.True(HostFixture.Ui(() => RegionPanelTests.Palette.Visible));
             Assert.True(HostFixture.Ui(() =>
             {
                 using (var tr = Db.TransactionManager.StartTransaction())
