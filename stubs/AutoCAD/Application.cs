@@ -54,7 +54,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         public SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed => true;
     }
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
@@ -123,7 +122,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         public Autodesk.AutoCAD.DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
-        public Hashtable UserData { get; } = new Hashtable();
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;

@@ -13,8 +13,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
 
         public static Color FromColorIndex(ColorMethod method, short index)
         {

@@ -42,7 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => _h == 0;
         public bool IsValid => !IsNull && _db != null && _db.Objects.ContainsKey(_h);
         public bool IsErased => !IsValid || _db.Objects[_h].IsErased;
-        public bool IsEffectivelyErased => IsErased;
         public Handle Handle => new Handle(_h);
         public Database Database => _db;
         public RXClass ObjectClass => IsValid ? RXObject.GetClass(_db.Objects[_h].GetType()) : null;
@@ -166,7 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Textstyle { get; set; }
         public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         public double Textsize { get; set; } = 2.5;
-        public string Filename => "Drawing1.dwg";
 
         public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier) =>
             Objects.ContainsKey(objHandle.Value) ? new ObjectId(this, objHandle.Value) : ObjectId.Null;
@@ -187,8 +185,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.Attach(ObjectId.Null);
         }
 
-        internal DBObject ObjectAt(ObjectId id) => id.Resident;
-
         public void Dispose() { }
     }
 
@@ -198,13 +194,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Transaction> Stack = new List<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction TopTransaction => Stack.Count > 0 ? Stack[Stack.Count - 1] : null;
-        public int NumberOfActiveTransactions => Stack.Count;
         public Transaction StartTransaction() { var tr = new Transaction(_db, this); Stack.Add(tr); return tr; }
         public OpenCloseTransaction StartOpenCloseTransaction() { var tr = new OpenCloseTransaction(_db, this); Stack.Add(tr); return tr; }
         public DBObject GetObject(ObjectId id, OpenMode mode) => TopTransaction.GetObject(id, mode);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => TopTransaction.GetObject(id, mode, openErased);
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
     }
 
     public class Transaction : IDisposable
@@ -290,8 +283,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => ObjectId.Database;
         public bool IsErased => _erased;
         public bool IsWriteEnabled { get; internal set; } = true;
-        public bool IsReadEnabled => true;
-        public bool IsNewObject => ObjectId.IsNull;
         public ObjectId ExtensionDictionary { get; private set; }
 
         internal void Attach(ObjectId id) => ObjectId = id;
@@ -470,10 +461,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayerTableRecord : SymbolTableRecord
     {
         public Autodesk.AutoCAD.Colors.Color Color { get; set; } = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
         public Transparency Transparency { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public bool IsDependent => Name.Contains("|");
@@ -485,7 +474,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string PaperSpace = "*Paper_Space";
         private List<ObjectId> _entities = new List<ObjectId>();
         public Autodesk.AutoCAD.Geometry.Point3d Origin { get; set; }
-        public bool IsLayout => Name.StartsWith("*");
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -502,12 +490,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.CurrentSpaceId;
-        public static void ValidateSymbolName(string name, bool allowVerticalBar)
-        {
-            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny("<>/\\\":;?*|,=`".ToCharArray()) >= 0)
-                throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "无效的符号名: " + name);
-        }
-        public static bool IsCompatibilityMode(Database db) => false;
     }
 
     public delegate void LayoutEventHandler(object sender, LayoutEventArgs e);
@@ -520,8 +502,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayoutManager
     {
         public static LayoutManager Current { get; } = new LayoutManager();
-        public string CurrentLayout { get; private set; } = "Model";
         public event LayoutEventHandler LayoutSwitched;
-        internal void Switch(string name) { CurrentLayout = name; LayoutSwitched?.Invoke(this, new LayoutEventArgs(name)); }
     }
 }

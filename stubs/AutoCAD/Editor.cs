@@ -93,7 +93,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
     }
     public abstract class PromptNumericalOptions : PromptOptions
     {
@@ -128,7 +127,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private string _reject = "\n选择的对象类型无效。";
         public PromptEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         public void SetRejectMessage(string message) => _reject = message;
         public void AddAllowedClass(Type type, bool exactMatch) => _allowed.Add(type);
         internal bool Allows(DBObject o) => _allowed.Count == 0 || _allowed.Any(t => t.IsInstanceOfType(o));
@@ -141,7 +139,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool SingleOnly { get; set; }
         public bool SinglePickInSpace { get; set; }
         public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
@@ -186,7 +183,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly List<ObjectId> _ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.ToList(); }
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids);
         public int Count => _ids.Count;
         public SelectedObject this[int index] => new SelectedObject(_ids[index]);
         public ObjectId[] GetObjectIds() => _ids.ToArray();
@@ -443,7 +439,5 @@ namespace Autodesk.AutoCAD.EditorInput
             _doc.RaiseImpliedSelectionChanged();
         }
         public void SetImpliedSelection(SelectionSet selectionSet) => SetImpliedSelection(selectionSet?.GetObjectIds());
-
-        internal ObjectId[] Implied => _implied;
     }
 }

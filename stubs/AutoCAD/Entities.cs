@@ -14,13 +14,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
     [Flags] public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
     public enum LineWeight { ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1, LineWeight000 = 0, LineWeight025 = 25, LineWeight030 = 30, LineWeight050 = 50, LineWeight070 = 70 }
-    public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
 
     public struct Transparency
     {
         public Transparency(byte alpha) { Alpha = alpha; }
         public byte Alpha { get; }
-        public bool IsByAlpha => true;
     }
 
     /// <summary>One plane segment: a line (Bulge 0) or an arc from A to B (Bulge = tan(sweep/4), positive counter-clockwise).</summary>
@@ -196,7 +194,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Transparency _transparency;
         private bool _visible = true;
         private LineWeight _lineWeight = LineWeight.ByLayer;
-        private string _linetype = "ByLayer";
         internal bool Highlighted;
 
         public string Layer { get => _layer; set => _layer = value; }
@@ -211,18 +208,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transparency Transparency { get => _transparency; set => _transparency = value; }
         public bool Visible { get => _visible; set => _visible = value; }
         public LineWeight LineWeight { get => _lineWeight; set => _lineWeight = value; }
-        public string Linetype { get => _linetype; set => _linetype = value; }
-        public ObjectId BlockId => OwnerId;
 
         public void SetDatabaseDefaults() { }
         public void SetDatabaseDefaults(Database db) { }
         public void SetPropertiesFrom(Entity other)
         {
-            _layer = other._layer; _color = other._color; _transparency = other._transparency; _lineWeight = other._lineWeight; _linetype = other._linetype;
+            _layer = other._layer; _color = other._color; _transparency = other._transparency; _lineWeight = other._lineWeight;
         }
         public void Highlight() => Highlighted = true;
         public void Unhighlight() => Highlighted = false;
-        public void RecordGraphicsModified(bool setModified) { }
 
         public virtual Extents3d GeometricExtents
         {
@@ -268,7 +262,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual bool Closed { get => false; set { } }
         public virtual Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool IsPlanar => true;
-        public virtual bool IsPeriodic => false;
 
         public virtual double Area
         {
@@ -315,22 +308,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (i < segs.Count) d += segs[i].Length * t;
             return d;
         }
-
-        public double GetParameterAtDistance(double dist)
-        {
-            var segs = Segments();
-            if (dist < -1e-9 || dist > Length + 1e-9) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "距离超出曲线范围");
-            for (int k = 0; k < segs.Count; k++)
-            {
-                var l = segs[k].Length;
-                if (dist <= l + 1e-12 || k == segs.Count - 1) return SegToParam(k, l == 0 ? 0 : Math.Max(0, Math.Min(1, dist / l)));
-                dist -= l;
-            }
-            return EndParam;
-        }
-
-        public Point3d GetPointAtDist(double dist) => GetPointAtParameter(GetParameterAtDistance(dist));
-        public double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
 
         public double GetParameterAtPoint(Point3d point)
         {
@@ -380,8 +357,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     foreach (var p in Seg.Intersections(s1, s2, ext1, ext2))
                         if (!points.Cast<Point3d>().Any(q => q.DistanceTo(p) < 1e-8)) points.Add(p);
         }
-        public void IntersectWith(Entity entity, Intersect intersectType, Plane projectionPlane, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
-            => IntersectWith(entity, intersectType, points, thisGraphicSystemMarker, otherGraphicSystemMarker);
 
         /// <summary>Pieces of the curve cut at the given parameters (sorted, duplicates and ends dropped).</summary>
         public DBObjectCollection GetSplitCurves(DoubleCollection parameters)
@@ -494,8 +469,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d StartPoint { get => _start; set => _start = value; }
         public override Point3d EndPoint { get => _end; set => _end = value; }
         public new double Length => _start.DistanceTo(_end);
-        public double Angle { get { var a = Math.Atan2(_end.Y - _start.Y, _end.X - _start.X); return a < 0 ? a + 2 * Math.PI : a; } }
-        public Vector3d Delta => _end - _start;
         public override double EndParam => Length;
         internal override List<Seg> Segments() => new List<Seg> { new Seg(_start, _end, 0) };
         internal override void ParamToSeg(double param, out int index, out double t) { index = 0; t = Length == 0 ? 0 : param / Length; }
@@ -545,8 +518,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Circle(Point3d center, Vector3d normal, double radius) { _center = center; Normal = normal; _radius = radius; }
         public Point3d Center { get => _center; set => _center = value; }
         public double Radius { get => _radius; set => _radius = value; }
-        public double Diameter { get => 2 * _radius; set => _radius = value / 2; }
-        public double Circumference => 2 * Math.PI * _radius;
         public override bool Closed { get => true; set { } }
         public override double EndParam => 2 * Math.PI;
         private Point3d P(double a) => new Point3d(_center.X + _radius * Math.Cos(a), _center.Y + _radius * Math.Sin(a), _center.Z);
@@ -571,11 +542,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
         { _center = center; Normal = unitNormal; _major = majorAxis; _ratio = radiusRatio; _start = startAngle; _end = endAngle <= startAngle ? endAngle + 2 * Math.PI : endAngle; }
         public Point3d Center { get => _center; set => _center = value; }
-        public Vector3d MajorAxis => _major;
         public Vector3d MinorAxis => Normal.CrossProduct(_major) * _ratio;
-        public double RadiusRatio { get => _ratio; set => _ratio = value; }
-        public double MajorRadius => _major.Length;
-        public double MinorRadius => _major.Length * _ratio;
         public override double StartParam => _start;
         public override double EndParam => _end;
         public override bool Closed { get => Math.Abs(_end - _start - 2 * Math.PI) < 1e-9; set { } }
@@ -599,8 +566,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<Point3d> _fit = new List<Point3d>();
         public Spline() { }
         public Spline(Point3dCollection fitPoints, int order, double fitTolerance) { foreach (Point3d p in fitPoints) _fit.Add(p); }
-        public int NumFitPoints => _fit.Count;
-        public Point3d GetFitPointAt(int index) => _fit[index];
         public override bool Closed { get => _fit.Count > 2 && _fit[0].IsEqualTo(_fit[_fit.Count - 1]); set { } }
         public override double EndParam => Math.Max(0, _fit.Count - 1);
         internal override List<Seg> Segments() { var l = new List<Seg>(); for (int i = 0; i + 1 < _fit.Count; i++) l.Add(new Seg(_fit[i], _fit[i + 1], 0)); return l; }
@@ -631,10 +596,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int NumberOfVertices => _v.Count;
         public double Elevation { get; set; }
-        public double ConstantWidth { get; set; }
-        public bool Plinegen { get; set; }
         public override bool Closed { get => _closed; set => _closed = value; }
-        public bool HasBulges => _v.Any(v => v.Bulge != 0);
         public override double EndParam => _v.Count == 0 ? 0 : _closed ? _v.Count : _v.Count - 1;
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
@@ -644,14 +606,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d GetPoint3dAt(int index) => new Point3d(_v[index].Pt.X, _v[index].Pt.Y, Elevation);
         public void SetPointAt(int index, Point2d pt) { var v = _v[index]; v.Pt = pt; _v[index] = v; }
         public double GetBulgeAt(int index) => _v[index].Bulge;
-        public void SetBulgeAt(int index, double bulge) { var v = _v[index]; v.Bulge = bulge; _v[index] = v; }
-        public double GetStartWidthAt(int index) => _v[index].StartWidth;
-        public double GetEndWidthAt(int index) => _v[index].EndWidth;
-        public SegmentType GetSegmentType(int index)
-        {
-            if (index >= _v.Count || (!_closed && index >= _v.Count - 1)) return SegmentType.Empty;
-            return _v[index].Bulge != 0 ? SegmentType.Arc : SegmentType.Line;
-        }
 
         internal override List<Seg> Segments()
         {
@@ -773,9 +727,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color BackgroundColor { get; set; }
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double PatternScale { get; set; } = 1;
-        public double PatternAngle { get; set; }
-        public int NumberOfLoops => _loops.Count;
 
         public void SetHatchPattern(HatchPatternType patType, string patName) { PatternType = patType; PatternName = patName; }
         public void EvaluateHatch(bool underEstimateNumLines) { }
@@ -847,10 +798,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextString { get; set; } = "";
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
-        public ObjectId TextStyleId { get; set; }
-        public TextHorizontalMode HorizontalMode { get; set; }
-        public TextVerticalMode VerticalMode { get; set; }
-        public void AdjustAlignment(Database db) { }
         internal override IEnumerable<Point3d> ExtentPoints()
         {
             yield return Position;
@@ -859,14 +806,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); AlignmentPoint = AlignmentPoint.TransformBy(m); }
     }
 
-    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
-    public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
 
     public class MText : Entity
     {
         public Point3d Location { get; set; }
         public string Contents { get; set; } = "";
-        public double TextHeight { get; set; } = 2.5;
         internal override IEnumerable<Point3d> ExtentPoints() { yield return Location; }
         public override void TransformBy(Matrix3d m) => Location = Location.TransformBy(m);
     }

@@ -40,7 +40,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
@@ -59,17 +58,11 @@ namespace Autodesk.AutoCAD.Geometry
             double a = GetAngleTo(v);
             return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - a : a;
         }
-        public Vector3d GetPerpendicularVector()
-        {
-            var a = Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64 ? YAxis : ZAxis;
-            return a.CrossProduct(this).GetNormal();
-        }
         public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
         public Vector3d Add(Vector3d v) => this + v;
         public Vector3d Subtract(Vector3d v) => this - v;
         public Vector3d MultiplyBy(double f) => this * f;
         public Vector3d DivideBy(double f) => this / f;
-        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public Vector3d TransformBy(Matrix3d m) => m.Apply(X, Y, Z, 0, out var x, out var y, out var z) ? new Vector3d(x, y, z) : this;
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
         public bool IsEqualTo(Vector3d v, Tolerance tol) => (this - v).Length <= tol.EqualVector;
@@ -98,7 +91,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (this - p).Length;
-        public Vector3d GetVectorTo(Point3d p) => p - this;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
         public Point3d Add(Vector3d v) => this + v;
         public Point3d Subtract(Vector3d v) => this - v;
@@ -174,35 +166,7 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(m);
         }
 
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
-        public Matrix3d Inverse()
-        {
-            // Gauss-Jordan on [M | I]
-            var a = new double[4, 8];
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++) { a[i, j] = this[i, j]; a[i, j + 4] = i == j ? 1 : 0; }
-            for (int col = 0; col < 4; col++)
-            {
-                int piv = col;
-                for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r, col]) > Math.Abs(a[piv, col])) piv = r;
-                if (Math.Abs(a[piv, col]) < 1e-300) throw new InvalidOperationException("singular matrix");
-                for (int j = 0; j < 8; j++) { var tmp = a[col, j]; a[col, j] = a[piv, j]; a[piv, j] = tmp; }
-                double d = a[col, col];
-                for (int j = 0; j < 8; j++) a[col, j] /= d;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == col || a[r, col] == 0) continue;
-                    double f = a[r, col];
-                    for (int j = 0; j < 8; j++) a[r, j] -= f * a[col, j];
-                }
-            }
-            var m = new double[16];
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++) m[i * 4 + j] = a[i, j + 4];
-            return new Matrix3d(m);
-        }
 
         // Applies the matrix to (x,y,z,w); returns false for the identity (caller keeps its value).
         internal bool Apply(double x, double y, double z, double w, out double rx, out double ry, out double rz)
@@ -238,13 +202,6 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class Plane
-    {
-        public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
-        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
-        public Point3d PointOnPlane { get; }
-        public Vector3d Normal { get; }
-    }
 
     public struct Extents3d
     {
@@ -258,7 +215,6 @@ namespace Autodesk.AutoCAD.Geometry
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
         }
 
-        public void AddExtents(Extents3d e) { AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
 
         public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
     }

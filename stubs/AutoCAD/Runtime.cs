@@ -35,7 +35,6 @@ namespace Autodesk.AutoCAD.Runtime
         internal RXClass(Type type) { Type = type; }
         internal Type Type { get; }
         public string Name => "AcDb" + Type.Name;
-        public string DxfName => Autodesk.AutoCAD.DatabaseServices.DBObject.DxfNameOf(Type);
         public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
     }
 

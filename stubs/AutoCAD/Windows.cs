@@ -92,31 +92,26 @@ namespace Autodesk.Windows
     }
 
     public enum RibbonItemSize { Standard = 0, Large = 1 }
-    public enum RibbonButtonStyle { SmallWithText = 0, LargeWithText = 1 }
 
     public class RibbonItem
     {
         public string Text { get; set; }
         public string Id { get; set; }
         public bool ShowText { get; set; }
-        public bool ShowImage { get; set; }
         public bool IsEnabled { get; set; } = true;
         public bool IsVisible { get; set; } = true;
         public RibbonItemSize Size { get; set; }
-        public object ToolTip { get; set; }
         public object Tag { get; set; }
     }
 
     public class RibbonButton : RibbonItem
     {
         public System.Windows.Input.ICommand CommandHandler { get; set; }
-        public object CommandParameter { get; set; }
     }
 
     public class RibbonSplitButton : RibbonButton
     {
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
-        public bool IsSplit { get; set; }
         public RibbonButton Current { get; set; }
     }
 
