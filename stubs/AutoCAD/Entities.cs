@@ -276,18 +276,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        internal double SignedArea
-        {
-            get
-            {
-                var segs = Segments();
-                if (segs.Count == 0) return 0;
-                double a = segs.Sum(s => s.AreaTerm);
-                var first = segs[0].A; var last = segs[segs.Count - 1].B;
-                return a + (last.X * first.Y - first.X * last.Y) / 2;
-            }
-        }
-
         public double Length => GetDistanceAtParameter(EndParam);
 
         public Point3d GetPointAtParameter(double param)
