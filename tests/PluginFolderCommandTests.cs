@@ -17,17 +17,20 @@ namespace RegionToolkit.Tests
             return Run(new[] { "NAMEREGION", "L" }.Concat(answers).ToArray());
         }
 
-        private static LayerTableRecord Layer0() => HostFixture.Ui(() =>
+        private static LayerTableRecord Layer(string name) => HostFixture.Ui(() =>
         {
             using (var tr = Db.TransactionManager.StartTransaction())
-                return (LayerTableRecord)tr.GetObject(((LayerTable)tr.GetObject(Db.LayerTableId, OpenMode.ForRead))["0"], OpenMode.ForRead);
+                return (LayerTableRecord)tr.GetObject(((LayerTable)tr.GetObject(Db.LayerTableId, OpenMode.ForRead))[name], OpenMode.ForRead);
         });
 
         [Fact]
-        public void GrayAllEntitiesGreysAndBacksUpColoursThatUngrayAllEntitiesRestores()
+        public void GrayAllEntitiesGreysAndBacksUpColoursThatUngrayAllEntitiesRestoresKeepingOtherXData()
         {
+            Run("NEWCONSTRUCT", Rectangle(0, 2000, 2000, 1000), "", "墙体");
+            Rectangle(0, 4000, 1000, 500);
+            Run("SafeRegion", "L", "");
             Line("0,0", "10,0");
-            var id = Entities<Line>().Single().ObjectId;
+            var id = Entities<Line>().Last().ObjectId;
             HostFixture.Ui(() =>
             {
                 using (var tr = Db.TransactionManager.StartTransaction())
@@ -37,16 +40,22 @@ namespace RegionToolkit.Tests
                 }
             });
             Run("GRAYALLENTITIES", "GRAYALLENTITIES");
-            var line = Entities<Line>().Single();
+            var line = Entities<Line>().Last();
             Assert.Equal(256, line.ColorIndex);
             Assert.Equal(new object[] { "CAD2WPS_GRAY_BACKUP", (short)1 }, line.XData.AsArray().Select(tv => tv.Value));
-            Assert.Equal(8, Layer0().Color.ColorIndex);
+            Assert.Equal(8, Layer("0").Color.ColorIndex);
+            Run("NAMEREGION", Entities<Region>().Last().Handle.ToString(), "1");
 
             Run("UNGRAYALLENTITIES");
-            line = Entities<Line>().Single();
+            line = Entities<Line>().Last();
             Assert.Equal(1, line.ColorIndex);
             Assert.Null(line.XData);
-            Assert.Equal(7, Layer0().Color.ColorIndex);
+            Assert.Equal(7, Layer("0").Color.ColorIndex);
+            var hatch = Entities<Hatch>().Single();
+            Assert.InRange(hatch.ColorIndex, 1, 255);
+            Assert.Equal("RegionLinker", hatch.XData.AsArray().Single(tv => tv.TypeCode == 1001).Value);
+            Assert.InRange(Layer("QTO-CONSTRUCT-VIS").Color.ColorIndex, 1, 255);
+            Assert.Contains("共选中 1 个面域", Run("SELECTREGIONBYNAME", "600*300*50芝麻白荔枝面花岗岩"));
         }
 
         [Fact]

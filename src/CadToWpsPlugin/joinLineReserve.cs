@@ -126,7 +126,7 @@ namespace CadToWpsPlugin
                         ltr.Color = CreateColor(idx);
                         // Removing the backup lets a later GRAYALLENTITIES take a fresh one from
                         // the restored colour.
-                        ltr.XData = null;   // 清掉备份
+                        ltr.XData = new ResultBuffer(new TypedValue(1001, RegAppName));   // 清掉备份
                     }
                 }
 
@@ -151,7 +151,7 @@ namespace CadToWpsPlugin
                         if (!ent.IsWriteEnabled) ent.UpgradeOpen();
 
                         ent.Color = CreateColor(idx);
-                        ent.XData = null;   // 清掉备份
+                        ent.XData = new ResultBuffer(new TypedValue(1001, RegAppName));   // 清掉备份
                     }
                 }
 
@@ -210,12 +210,11 @@ namespace CadToWpsPlugin
         internal static bool TryRestoreColorFromXData(this DBObject obj, out short idx)
         {
             idx = 0;
-            ResultBuffer rb = obj.XData;
+            ResultBuffer rb = obj.GetXDataForApplication("CAD2WPS_GRAY_BACKUP");
             if (rb == null) return false;
             TypedValue[] arr = rb.AsArray();
-            // Restore only accepts the exact layout BackupColorToXData writes: app name first,
-            // 1070 integer second. XDataHasBackup accepts the name anywhere, so XData with the
-            // name in another slot counts as backed up but is never restored.
+            // The backup group is read wherever it stands among other applications' XData: its
+            // app name first, 1070 integer second, as BackupColorToXData writes it.
             if (arr.Length >= 2 &&
                 arr[0].TypeCode == 1001 && (string)arr[0].Value == "CAD2WPS_GRAY_BACKUP" &&
                 arr[1].TypeCode == 1070)

@@ -21,7 +21,18 @@ namespace Autodesk.AutoCAD.Colors
             var c = Aci(index);
             return new Color(method, index, c.R, c.G, c.B);
         }
-        public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, -1, red, green, blue);
+        /// <summary>A true colour answers the nearest ACI index as its ColorIndex.</summary>
+        public static Color FromRgb(byte red, byte green, byte blue)
+        {
+            short nearest = 1;
+            for (short i = 1; i < 256; i++)
+            {
+                System.Drawing.Color a = Aci(i), n = Aci(nearest);
+                if (Square(a.R - red) + Square(a.G - green) + Square(a.B - blue) < Square(n.R - red) + Square(n.G - green) + Square(n.B - blue)) nearest = i;
+            }
+            return new Color(ColorMethod.ByColor, nearest, red, green, blue);
+        }
+        private static int Square(int d) => d * d;
 
         private static System.Drawing.Color Aci(short i)
         {
@@ -35,7 +46,14 @@ namespace Autodesk.AutoCAD.Colors
                 case 6: return System.Drawing.Color.Magenta;
                 case 8: return System.Drawing.Color.Gray;
                 case 9: return System.Drawing.Color.Silver;
-                default: return System.Drawing.Color.White;
+                default:
+                    // An approximation of the ACI table: 10–249 are 24 hues of 15° in five shades, even
+                    // indices full colour and odd ones half saturated; 250–255 are greys.
+                    if (i >= 250 && i <= 255) { int g = 51 + (i - 250) * 40; return System.Drawing.Color.FromArgb(g, g, g); }
+                    if (i < 10 || i > 249) return System.Drawing.Color.White;
+                    double v = new[] { 1.0, 0.8, 0.6, 0.5, 0.3 }[i % 10 / 2] * 255, s = i % 2 == 0 ? 1.0 : 0.5, h = (i / 10 - 1) / 4.0;
+                    System.Func<int, int> f = k => (int)System.Math.Round(v - v * s * System.Math.Max(0, System.Math.Min(1, System.Math.Min((k + h) % 6, 4 - (k + h) % 6))));
+                    return System.Drawing.Color.FromArgb(f(5), f(3), f(1));
             }
         }
 
