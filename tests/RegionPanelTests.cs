@@ -259,6 +259,20 @@ namespace RegionToolkit.Tests
         }
 
         [Fact]
+        public void RenamingAndDeletingHatchRowsActOnTheHatches()
+        {
+            Run("NEWCONSTRUCT", Rectangle(0, 0, 2000, 1000), "", "墙体", "NEWCONSTRUCT", Rectangle(3000, 0, 3000, 2000), "", "墙体");
+            Run("NEWHATCH", string.Join(" ", Entities<Hatch>().Select(h => h.Handle.ToString())), "", "地砖", "REGIONPANEL");
+            Select(false, "地砖");
+            Do(Click("编辑名称 (批量 2 行)"), "石材");
+            Assert.Equal(new[] { "石材", "石材" }, Entities<Hatch>().Select(h => h.GetXDataForApplication("REGION_NAME").AsArray()[1].Value));
+            Select(true, "石材");
+            Do(Click("删除所有对应图元", true));
+            Assert.Empty(Entities<Hatch>());
+            Assert.Equal("墙体|m²|2.00\n墙体|m²|6.00", Rows(false));
+        }
+
+        [Fact]
         public void DetailGridShowsTheSelectedSummaryRowOrAll()
         {
             Drawing();

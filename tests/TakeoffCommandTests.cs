@@ -47,14 +47,17 @@ namespace RegionToolkit.Tests
         }
 
         [Fact]
-        public void NewHatchNamesThePickedHatchAndMovesItToTheVisLayer()
+        public void NewHatchNamesThePickedHatchesMovesThemToTheVisLayerAndAddsTheirRows()
         {
-            Run("NEWCONSTRUCT", Rectangle(0, 0, 100, 100), "", "墙面");
-            var handle = Entities<Hatch>().Single().Handle.ToString();
-            Assert.Contains("已成功提取 1 个填充面积", Run("NEWHATCH", handle, "", "地面"));
-            var hatch = Entities<Hatch>().Single();
-            Assert.Equal(("QTO-CONSTRUCT-VIS", "255,0,0"), (hatch.Layer, hatch.Color.ToString()));
+            Rectangle(0, 0, 2000, 1000);
+            Rectangle(3000, 0, 3000, 2000);
+            Run("NEWCONSTRUCT", "ALL", "", "墙面");
+            var handles = string.Join(" ", Entities<Hatch>().Select(h => h.Handle.ToString()));
+            Assert.Contains("已成功提取 2 个填充面积", Run("NEWHATCH", handles, "", "地面"));
+            var hatch = Entities<Hatch>().Last();
+            Assert.Equal(("QTO-CONSTRUCT-VIS", "255,0,0", 6000000.0), (hatch.Layer, hatch.Color.ToString(), System.Math.Round(hatch.Area, 6)));
             Assert.Contains("1001:REGION_NAME 1000:地面", XData(hatch));
+            Assert.Equal(new[] { "地面|m²|8.00|2", "墙面|m²|8.00|2" }, SummaryRows().OrderBy(r => r));
         }
 
         [Fact]

@@ -671,8 +671,8 @@ namespace RegionToolkit
                         }
                     }
 
-                    // 2. 处理面积边界（Region）
-                    if (ent is Region)
+                    // 2. 处理面积边界（Region / Hatch）
+                    if (ent is Region || ent is Hatch)
                     {
                         // The name comes from RegionXDataHelper first, then from TL_HMJ data.
                         // Regions with neither are not takeoff regions and are skipped.

@@ -719,15 +719,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetHatchPattern(HatchPatternType patType, string patName) { PatternType = patType; PatternName = patName; }
         public void EvaluateHatch(bool underEstimateNumLines) { }
 
+        /// <summary>A region gives its own loops; the curves of one call are joined end to end into their loops.</summary>
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
         {
+            var curves = new DBObjectCollection();
             foreach (ObjectId id in dbObjIds)
             {
                 var o = id.Resident;
                 if (o is Region r) _loops.AddRange(r.Loops.Select(l => new List<Seg>(l)));
-                else if (o is Curve c) _loops.Add(c.Segments());
+                else if (o is Curve c) curves.Add(c);
                 else throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "填充边界无效");
             }
+            if (curves.Count > 0)
+                foreach (Region r in Region.CreateFromCurves(curves)) _loops.AddRange(r.Loops);
         }
 
         /// <summary>Loops inside an odd number of other loops are holes.</summary>
