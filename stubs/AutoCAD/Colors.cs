@@ -25,10 +25,12 @@ namespace Autodesk.AutoCAD.Colors
         public static Color FromRgb(byte red, byte green, byte blue)
         {
             short nearest = 1;
+            int best = int.MaxValue;
             for (short i = 1; i < 256; i++)
             {
-                System.Drawing.Color a = Aci(i), n = Aci(nearest);
-                if (Square(a.R - red) + Square(a.G - green) + Square(a.B - blue) < Square(n.R - red) + Square(n.G - green) + Square(n.B - blue)) nearest = i;
+                var a = Aci(i);
+                int d = Square(a.R - red) + Square(a.G - green) + Square(a.B - blue);
+                if (d < best) { best = d; nearest = i; }
             }
             return new Color(ColorMethod.ByColor, nearest, red, green, blue);
         }
