@@ -73,6 +73,7 @@ namespace RegionToolkit.Tests
         {
             Assert.Contains("值必须在 0 和 8 之间。", NamedRegion("9", "0", "我的面域"));
             Assert.Equal("我的面域", Entities<Region>().Single().GetXDataForApplication("REGION_NAME").AsArray()[1].Value);
+            Assert.Contains("共选中 1 个面域，名称 = [我的面域]", Run("SELECTREGIONBYNAME", "我的面域"));
 
             Run("CIRCLE", "0,0", "10");
             Assert.Contains("对象必须是 REGION", Run("NAMEREGION", "L", "ESC"));

@@ -116,7 +116,8 @@ namespace RegionNamePlugin
             // 1. 下拉框
             PromptKeywordOptions pko = new PromptKeywordOptions("\n选择或输入面域名称")
             {
-                AllowNone = false
+                AllowNone = false,
+                AllowArbitraryInput = true   // 自定义名称（NAMEREGION 选项 0）也可输入
             };
             foreach (string n in PredefinedNames)
                 pko.Keywords.Add(n);
