@@ -1,4 +1,5 @@
 using System.Linq;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -31,11 +32,13 @@ namespace RegionToolkit.Tests
             Run("SafeRegion", "L", "");
             Line("0,0", "10,0");
             var id = Entities<Line>().Last().ObjectId;
+            var regionId = Entities<Region>().Last().ObjectId;
             HostFixture.Ui(() =>
             {
                 using (var tr = Db.TransactionManager.StartTransaction())
                 {
                     ((Entity)tr.GetObject(id, OpenMode.ForWrite)).ColorIndex = 1;
+                    ((Entity)tr.GetObject(regionId, OpenMode.ForWrite)).Color = Color.FromRgb(10, 200, 30);
                     tr.Commit();
                 }
             });
@@ -51,6 +54,7 @@ namespace RegionToolkit.Tests
             Assert.Equal(1, line.ColorIndex);
             Assert.Null(line.XData);
             Assert.Equal(7, Layer("0").Color.ColorIndex);
+            Assert.Equal(Color.FromRgb(10, 200, 30), Entities<Region>().Last().Color);
             var hatch = Entities<Hatch>().Single();
             Assert.InRange(hatch.ColorIndex, 1, 255);
             Assert.Equal("RegionLinker", hatch.XData.AsArray().Single(tv => tv.TypeCode == 1001).Value);

@@ -118,12 +118,12 @@ namespace CadToWpsPlugin
                     LayerTableRecord ltr = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
                     if (ltr.IsDependent) continue;
 
-                    if (ltr.TryRestoreColorFromXData(out var idx))
+                    if (ltr.TryRestoreColorFromXData(out var idx, out var rgb))
                     {
                         if (!ltr.IsWriteEnabled)
                             ltr.UpgradeOpen();
 
-                        ltr.Color = CreateColor(idx);
+                        ltr.Color = CreateColor(idx, rgb);
                         // Removing the backup lets a later GRAYALLENTITIES take a fresh one from
                         // the restored colour.
                         ltr.XData = new ResultBuffer(new TypedValue(1001, RegAppName));   // 清掉备份
@@ -146,11 +146,11 @@ namespace CadToWpsPlugin
                     if (ent == null)
                         continue;                 // 万一不是实体，保险跳过
 
-                    if (ent.TryRestoreColorFromXData(out var idx))
+                    if (ent.TryRestoreColorFromXData(out var idx, out var rgb))
                     {
                         if (!ent.IsWriteEnabled) ent.UpgradeOpen();
 
-                        ent.Color = CreateColor(idx);
+                        ent.Color = CreateColor(idx, rgb);
                         ent.XData = new ResultBuffer(new TypedValue(1001, RegAppName));   // 清掉备份
                     }
                 }
@@ -173,11 +173,13 @@ namespace CadToWpsPlugin
                 tr.AddNewlyCreatedDBObject(rec, true);
             }
         }
-        private static Color CreateColor(short idx)
+        private static Color CreateColor(short idx, int rgb)
         {
             // 256 and 0 are the ACI codes for ByLayer and ByBlock, as produced by GetColorIndex.
             // For example, a stored 256 comes back as ByLayer, not as index 256. Any other value,
-            // such as 1, becomes that plain ACI index.
+            // such as 1, becomes that plain ACI index, unless a true colour was saved with it.
+            if (rgb >= 0)               // 原真彩色
+                return Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
             if (idx == 256)             // 原 ByLayer
                 return Color.FromColorIndex(ColorMethod.ByLayer, 0);
             else if (idx == 0)          // 原 ByBlock
@@ -192,9 +194,14 @@ namespace CadToWpsPlugin
         internal static void BackupColorToXData(this DBObject obj)
         {
             short idx = GetColorIndex(obj);
-            obj.XData = new ResultBuffer(
+            ResultBuffer rb = new ResultBuffer(
                 new TypedValue(1001, "CAD2WPS_GRAY_BACKUP"),
                 new TypedValue(1070, idx));
+            // 真彩色另存 RGB（1071），否则只能恢复成近似的 ACI 索引
+            Color c = (obj as Entity)?.Color ?? (obj as LayerTableRecord)?.Color;
+            if (c != null && c.ColorMethod == ColorMethod.ByColor)
+                rb.Add(new TypedValue(1071, c.Red << 16 | c.Green << 8 | c.Blue));
+            obj.XData = rb;
         }
 
         // 检查是否已有备份
@@ -207,20 +214,23 @@ namespace CadToWpsPlugin
         }
 
         // 从 XData 恢复颜色
-        internal static bool TryRestoreColorFromXData(this DBObject obj, out short idx)
+        internal static bool TryRestoreColorFromXData(this DBObject obj, out short idx, out int rgb)
         {
             idx = 0;
+            rgb = -1;
             ResultBuffer rb = obj.GetXDataForApplication("CAD2WPS_GRAY_BACKUP");
             if (rb == null) return false;
             TypedValue[] arr = rb.AsArray();
             // The backup group is read wherever it stands among other applications' XData: its
-            // app name first, 1070 integer second, as BackupColorToXData writes it.
+            // app name first, 1070 integer second, then a 1071 RGB for a true colour, as
+            // BackupColorToXData writes it.
             if (arr.Length >= 2 &&
                 arr[0].TypeCode == 1001 && (string)arr[0].Value == "CAD2WPS_GRAY_BACKUP" &&
                 arr[1].TypeCode == 1070)
             {
                 // Group code 1070 holds a 16-bit integer, so the value is unboxed as short.
                 idx = (short)arr[1].Value;
+                if (arr.Length >= 3 && arr[2].TypeCode == 1071) rgb = (int)arr[2].Value;
                 return true;
             }
             return false;
