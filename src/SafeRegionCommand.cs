@@ -27,7 +27,7 @@ public class SafeRegionCommand
                 db.CurrentSpaceId, OpenMode.ForWrite);
 
             // Clones collected here are never added to the database; only the regions built from
-            // them are appended below.
+            // them are appended below, and the clones are disposed once the regions are built.
             DBObjectCollection curves = new DBObjectCollection();
             Point3d basePoint = Point3d.Origin;
 
@@ -64,7 +64,9 @@ public class SafeRegionCommand
             }
 
             // 3. 创建面域
-            DBObjectCollection regions = Region.CreateFromCurves(curves);
+            DBObjectCollection regions;
+            try { regions = Region.CreateFromCurves(curves); }
+            finally { foreach (DBObject c in curves) c.Dispose(); }   // 克隆只用于建面域
             // An empty result ends the command here, so the transaction is disposed without commit
             // and nothing is added.
             if (regions.Count == 0)
