@@ -313,9 +313,10 @@ namespace MyRibbonInit
         {
             RibbonSafe.WithRibbon(ribbon =>
             {
-                // If the tab is already built, only refresh and activate it. This avoids clearing
-                // and rebuilding all panels on each INITRIBBON run.
-                if (_ribbonLoaded && _tab != null)
+                // If the tab is already built and still on the ribbon, only refresh and activate it.
+                // This avoids clearing and rebuilding all panels on each INITRIBBON run; a ribbon
+                // rebuilt since (workspace switch) lacks the tab, so it is built again below.
+                if (_ribbonLoaded && _tab != null && ribbon.FindTab(TabId) == _tab)
                 {
                     RefreshButtons();
                     RibbonSafe.WithUI(() =>
