@@ -18,7 +18,8 @@ namespace RegionNamePlugin
         // ----------- 插件启动时 -----------
         public void Initialize()
         {
-            RegisterRegApp();
+            // 启动时可能没有打开的图形；NAMEREGION 运行时会再注册
+            if (Application.DocumentManager.MdiActiveDocument != null) RegisterRegApp();
         }
 
         public void Terminate() { }
@@ -100,6 +101,7 @@ namespace RegionNamePlugin
                 // Assigning XData replaces this application's group only; groups from other
                 // applications on the region stay.
                 region.XData = rb;
+                rb.Dispose();
                 tr.Commit();
             }
 
