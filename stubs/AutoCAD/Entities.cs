@@ -482,8 +482,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double StartParam => _start;
         public override double EndParam => _start + TotalAngle;
         private static double Norm(double a) { a %= 2 * Math.PI; return a < 0 ? a + 2 * Math.PI : a; }
-        private Point3d P(double a) => new Point3d(_center.X + _radius * Math.Cos(a), _center.Y + _radius * Math.Sin(a), _center.Z);
-        internal override List<Seg> Segments() => new List<Seg> { new Seg(P(_start), P(_start + TotalAngle), Math.Tan(TotalAngle / 4)) };
+        /// <summary>Angles run counter-clockwise about the normal: with the normal along -Z the arc's X axis is -X, so it runs clockwise.</summary>
+        private double Ox => Normal.Z < 0 ? -1 : 1;
+        private Point3d P(double a) => new Point3d(_center.X + Ox * _radius * Math.Cos(a), _center.Y + _radius * Math.Sin(a), _center.Z);
+        internal override List<Seg> Segments() => new List<Seg> { new Seg(P(_start), P(_start + TotalAngle), Ox * Math.Tan(TotalAngle / 4)) };
         internal override void ParamToSeg(double param, out int index, out double t) { index = 0; t = (param - _start) / TotalAngle; }
         internal override double SegToParam(int index, double t) => _start + t * TotalAngle;
         public override void TransformBy(Matrix3d m) => SetFrom(Segments()[0].Transformed(m));
@@ -491,12 +493,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var c = s.Center; _center = c; _radius = s.Radius;
             double a0 = Math.Atan2(s.A.Y - c.Y, s.A.X - c.X), a1 = Math.Atan2(s.B.Y - c.Y, s.B.X - c.X);
+            if (s.Sweep < 0 && Normal.Z < 0) { StartAngle = Math.PI - a0; EndAngle = Math.PI - a1; return; }
+            Normal = Vector3d.ZAxis;
             if (s.Sweep > 0) { StartAngle = a0; EndAngle = a1; } else { StartAngle = a1; EndAngle = a0; }
         }
         internal override Curve Piece(double p0, double p1, double q0 = double.NaN, double q1 = double.NaN) =>
-            (Curve)CopyPropsTo(new Arc(_center, _radius, p0, p1));
+            (Curve)CopyPropsTo(new Arc(_center, Normal, _radius, p0, p1));
         internal override Entity OffsetResult(List<Seg> segs, double d) { var a = new Arc(); a.SetFrom(segs[0]); return a; }
-        public override Curve ReverseCurve() => this;
+        /// <summary>As in AutoCAD, the normal is flipped: start and end swap and the arc runs the other way.</summary>
+        public override Curve ReverseCurve() { Normal = -Normal; var s = _start; StartAngle = Math.PI - _end; EndAngle = Math.PI - s; return this; }
     }
 
     public class Circle : Curve
@@ -643,7 +648,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<List<Seg>> _loops = new List<List<Seg>>();
         public Region() { }
 
-        /// <summary>Joins curves that meet end to end into closed loops, one region a loop; open chains give none.</summary>
+        /// <summary>Joins curves that meet end to end into closed loops, one region a loop; open chains give none, a loop that crosses itself throws.</summary>
         public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments)
         {
             var result = new DBObjectCollection();
@@ -683,10 +688,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private static Region FromLoop(List<Seg> segs, Entity props)
         {
+            if (SelfIntersects(segs)) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "曲线自相交");
             var r = new Region();
             if (props != null) r.SetPropertiesFrom(props);
             r._loops.Add(segs);
             return r;
+        }
+
+        /// <summary>Two segments of the loop meet elsewhere than at the end point they share (near it where they touch tangentially).</summary>
+        private static bool SelfIntersects(List<Seg> loop)
+        {
+            for (int i = 0; i < loop.Count; i++)
+                for (int j = i + 1; j < loop.Count; j++)
+                {
+                    double near = 1e-5 * Math.Max(1, loop[i].Length + loop[j].Length);
+                    foreach (var p in Seg.Intersections(loop[i], loop[j], false, false))
+                        if (!(j == i + 1 && p.DistanceTo(loop[i].B) < near) && !(i == 0 && j == loop.Count - 1 && p.DistanceTo(loop[0].A) < near)) return true;
+                }
+            return false;
         }
 
         internal IEnumerable<List<Seg>> Loops => _loops;
