@@ -61,6 +61,26 @@ namespace RegionToolkit.Tests
             Assert.True(pl.Closed);
             Assert.Equal(3000, pl.Length, 6);
             Assert.Equal(500000, pl.Area, 6);
+            Assert.Equal(4, pl.NumberOfVertices);
+        }
+
+        [Fact]
+        public void Lines2PolyTakesAnOpenPolylineWithoutRepeatingItsLastVertex()
+        {
+            Run("PLINE", "0,0", "1000,0", "1000,500", ""); Line("1000,500", "0,500"); Line("0,500", "0,0");
+            Run("LINES2POLY", "ALL", "");
+            var pl = Entities<Polyline>().Last();
+            Assert.Equal((4, 500000.0), (pl.NumberOfVertices, Math.Round(pl.Area, 6)));
+        }
+
+        [Fact]
+        public void Lines2PolyRunsAnArcMetAtItsEndClockwise()
+        {
+            Line("0,0", "0,1000"); Run("ARC", "0,0", "1000,0", "0,1000"); Line("1000,0", "0,0");
+            Assert.Contains("LINES2POLY 完成", Run("LINES2POLY", "ALL", ""));
+            var pl = Entities<Polyline>().Single();
+            Assert.Equal(Math.PI * 1000000 / 4, pl.Area, 6);
+            Assert.Equal(2000 + Math.PI * 500, pl.Length, 6);
         }
 
         [Fact]
@@ -89,6 +109,15 @@ namespace RegionToolkit.Tests
             Assert.Equal(4, pieces.Count);
             Assert.All(pieces, l => Assert.Equal(100, l.Length, 6));
             Assert.Contains(pieces, l => l.StartPoint.X == 100 && l.StartPoint.Y == 100 && l.EndPoint.Y == 200);
+        }
+
+        [Fact]
+        public void NCurveSplitByCrossKeepsThePieceOfACurveStartingAtACrossing()
+        {
+            Line("0,0", "300,0"); Line("100,0", "100,300"); Line("0,200", "300,200");
+            Assert.Contains("已生成 1 条", Run("NCurveSplitByCross", "ALL", ""));
+            var piece = Entities<Line>().Last();
+            Assert.Equal((100.0, 0.0, 100.0, 200.0), (piece.StartPoint.X, piece.StartPoint.Y, piece.EndPoint.X, piece.EndPoint.Y));
         }
 
         [Fact]

@@ -162,7 +162,11 @@ namespace RegionToolkit
                     continue;
                 }
                 foreach (Curve piece in pieces)
+                {
                     newSrc.Add((Curve)piece.Clone());   // 再克隆一次脱离 pieces
+                    piece.Dispose();
+                }
+                cv.Dispose();                           // 已由打断后的段替换
             }
 
             // 把新列表送回调用者
@@ -270,16 +274,18 @@ namespace RegionToolkit
 
                     case Arc a:
                         // Bulge is the tangent of a quarter of the swept angle; a 180° arc gives
-                        // tan(45°) = 1, and the sign carries the direction.
+                        // tan(45°) = 1, and the sign carries the direction: an arc runs counter-clockwise
+                        // about its normal, so a reversed arc (normal -Z) runs clockwise.
                         double bulge = Math.Tan(Math.Abs(a.TotalAngle) / 4.0);
-                        if (a.TotalAngle < 0) bulge = -bulge;
+                        if (a.Normal.Z < 0) bulge = -bulge;
                         pl.AddVertexAt(idx++, a.StartPoint.To2d(), bulge, 0d, 0d);
                         break;
 
-                    // Vertices of an existing polyline are copied as they stand; a closed source
-                    // polyline does not add its closing segment here.
+                    // Vertices of an existing polyline are copied as they stand, each with the bulge of
+                    // the segment it starts; an open one's last vertex is the next curve's start, while a
+                    // closed one keeps its last vertex so that its closing segment runs to the next start.
                     case Polyline oldPl:
-                        for (int v = 0; v < oldPl.NumberOfVertices; v++)
+                        for (int v = 0; v < (oldPl.Closed ? oldPl.NumberOfVertices : oldPl.NumberOfVertices - 1); v++)
                             pl.AddVertexAt(idx++, oldPl.GetPoint2dAt(v), oldPl.GetBulgeAt(v), 0d, 0d);
                         break;
 
@@ -289,8 +295,9 @@ namespace RegionToolkit
                 }
             }
 
-            // 闭合点
-            pl.AddVertexAt(idx, ordered.Last().EndPoint.To2d(), 0d, 0d, 0d);
+            // 闭合点：与首点重合时由 Closed 闭合，不再重复
+            if (!ordered.Last().EndPoint.IsEqualTo(ordered[0].StartPoint))
+                pl.AddVertexAt(idx, ordered.Last().EndPoint.To2d(), 0d, 0d, 0d);
             return pl;
         }
 
