@@ -129,8 +129,9 @@ namespace RegionToolkit.Commands
                 foreach (Curve seg in created)
                 {
                     // The split results are not database-resident. Clones are appended instead,
-                    // and the originals in created are never added or disposed.
+                    // and the originals in created are disposed once cloned.
                     Entity ent = (Entity)seg.Clone();
+                    seg.Dispose();
                     btr.AppendEntity(ent);
                     tr.AddNewlyCreatedDBObject(ent, true);
                 }
@@ -169,11 +170,19 @@ namespace RegionToolkit.Commands
             pts.Add(src.GetPointAtParameter(p1));
             pts.Add(src.GetPointAtParameter(p2));
 
-            // A middle piece is returned only when the split yields exactly three pieces. If a cut
-            // point sits at the curve's start or end, or the curve is closed, fewer pieces come
-            // back and the result is null.
+            // The piece returned runs from the first cut point to the last. A cut point at the
+            // curve's start or end gives no piece before or after it, so the pieces are matched by
+            // their ends rather than counted; on a closed curve cut at its start none matches and
+            // the result is null. The other pieces are not used and are disposed.
             DBObjectCollection res = src.GetSplitCurves(pts);
-            return (res.Count == 3) ? res[1] as Curve : null;
+            Tolerance tol = new Tolerance(1e-6, 1e-6);
+            Curve sub = null;
+            foreach (Curve piece in res)
+            {
+                if (sub == null && piece.StartPoint.IsEqualTo(pts[0], tol) && piece.EndPoint.IsEqualTo(pts[1], tol)) sub = piece;
+                else piece.Dispose();
+            }
+            return sub;
         }
         #endregion
     }
