@@ -47,6 +47,15 @@ namespace RegionToolkit.Tests
         }
 
         [Fact]
+        public void NewConstructCountsASelfCrossingPolylineAsFailedAndKeepsTheOthers()
+        {
+            Run("PLINE", "0,0", "1000,0", "0,1000", "1000,1000", "C");
+            Rectangle(2000, 0, 1000, 500);
+            Assert.Contains("成功 1，失败 1", Run("NEWCONSTRUCT", "ALL", "", "墙面"));
+            Assert.Equal(500000, Entities<Region>().Single().Area, 6);
+        }
+
+        [Fact]
         public void NewHatchNamesThePickedHatchesMovesThemToTheVisLayerAndAddsTheirRows()
         {
             Rectangle(0, 0, 2000, 1000);

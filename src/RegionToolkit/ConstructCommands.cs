@@ -87,11 +87,16 @@ namespace RegionToolkit
                     }
 
                     // 如果有多段线，尝试 CreateFromCurves
-                    if (inputCollection.Count > 0)
+                    // Each closed polyline is a loop by itself, so each goes through CreateFromCurves
+                    // alone: one that cannot bound a region (crossing itself) throws and is counted as
+                    // a failure, without losing the others. The clone is disposed once used.
+                    foreach (DBObject curve in inputCollection)
                     {
-                        // CreateFromCurves can return fewer regions than curves given, or several
-                        // regions. Every region returned gets a name and a hatch.
-                        DBObjectCollection createdRegions = Region.CreateFromCurves(inputCollection);
+                        // Every region returned gets a name and a hatch.
+                        DBObjectCollection createdRegions;
+                        try { createdRegions = Region.CreateFromCurves(new DBObjectCollection { curve }); }
+                        catch (AcException) { failed++; continue; }
+                        finally { curve.Dispose(); }
                         foreach (Region r in createdRegions)
                         {
                             ms.AppendEntity(r);
@@ -278,8 +283,8 @@ namespace RegionToolkit
             h.SetHatchPattern(HatchPatternType.PreDefined, "SOLID"); h.Normal = r.Normal; h.Elevation = r.GeometricExtents.MinPoint.Z; var curves = new DBObjectCollection(); r.Explode(curves); 
             var curveIds = new List<ObjectId>(); 
             // Associative loops refer to curves by ObjectId, so each exploded curve is cloned into
-            // the region's owner space first.
-            foreach (Curve c in curves) { var cc = (Curve)c.Clone(); ms.AppendEntity(cc); tr.AddNewlyCreatedDBObject(cc, true); curveIds.Add(cc.ObjectId); }
+            // the region's owner space first; the exploded curve itself is then disposed.
+            foreach (Curve c in curves) { var cc = (Curve)c.Clone(); c.Dispose(); ms.AppendEntity(cc); tr.AddNewlyCreatedDBObject(cc, true); curveIds.Add(cc.ObjectId); }
             var loops = JoinCurvesByLoop(tr, curveIds);
             foreach (var loop in loops) { h.AppendLoop(HatchLoopTypes.Default, loop); }
             h.EvaluateHatch(true);
@@ -370,10 +375,12 @@ namespace RegionToolkit
                         tmp.Add(((Curve)c.Clone()) as DBObject);
                 }
                 DBObjectCollection regs = Region.CreateFromCurves(tmp);
+                foreach (DBObject o in tmp) o.Dispose();
                 if (regs.Count == 0) return 0;
 
-                // Only the first region built is measured. It is disposed because it was never
-                // added to the database.
+                // Only the first region built is measured. It and any other region built are
+                // disposed because they were never added to the database.
+                for (int i = 1; i < regs.Count; i++) regs[i].Dispose();
                 using (Region r = (Region)regs[0])
                 {
                     return r.Area;
