@@ -88,13 +88,15 @@ namespace RegionToolkit
 
                     // 通过 Curve 列表创建 Region（返回期望为 1 个元素）
                     var genCol = Region.CreateFromCurves(regionCol);
+                    regionCol[0].Dispose();   // 克隆的圆已用完
                     // An empty result counts as a failure, and the loop continues with the next
                     // circle.
                     if (genCol.Count == 0) { failed++; continue; }
 
                     // Only the first generated region is used; any extra returned objects are not
-                    // added to model space.
+                    // added to model space and are disposed.
                     var region = (Region)genCol[0];
+                    for (int i = 1; i < genCol.Count; i++) genCol[i].Dispose();
                     ms.AppendEntity(region);
                     tr.AddNewlyCreatedDBObject(region, true);
                     success++;
