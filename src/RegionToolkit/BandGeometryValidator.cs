@@ -80,12 +80,16 @@ namespace RegionToolkit
                 {
                     // 优先尝试精确坐标变换
                     var preciseTransform = TryPreciseCoordinateTransform(leftCurve, rightCurve, startCap, endCap);
-                    // The loop is ordered left, right, start cap, end cap, so this check only
-                    // compares left's start with the end cap's end; a candidate passes when those
-                    // two points are within 0.01 of each other.
+                    // The loop is ordered left, right, start cap, end cap; a candidate passes when
+                    // both caps leave the left curve's ends and reach the right curve's two ends,
+                    // each meeting within 0.01.
                     if (preciseTransform != null && IsValidGeometry(preciseTransform))
                     {
                         return preciseTransform;
+                    }
+                    if (preciseTransform != null)
+                    {
+                        foreach (DBObject obj in preciseTransform) obj.Dispose();
                     }
 
                     // 备用方案：强制端点对齐
@@ -93,6 +97,10 @@ namespace RegionToolkit
                     if (forcedAlignment != null && IsValidGeometry(forcedAlignment))
                     {
                         return forcedAlignment;
+                    }
+                    if (forcedAlignment != null)
+                    {
+                        foreach (DBObject obj in forcedAlignment) obj.Dispose();
                     }
                 }
 
@@ -151,6 +159,7 @@ namespace RegionToolkit
                 {
                     diagnosis.AddIssue($"发现 {gaps.Count} 个微小间隙");
                 }
+                foreach (var gap in gaps) gap.Dispose();
             }
             catch (Exception ex)
             {
@@ -245,23 +254,31 @@ namespace RegionToolkit
 
         private static bool IsLoopClosed(DBObjectCollection loop)
         {
-            // Fewer than three objects can't enclose an area. Closure is judged only between the
-            // first object's start and the last object's end.
+            // Fewer than three objects can't enclose an area. The loop is ordered left, right,
+            // start cap, end cap: each cap must leave one end of the left curve and reach one end
+            // of the right curve.
             if (loop.Count < 3)
                 return false;
 
             try
             {
                 var firstCurve = loop[0] as Curve;
+                var rightCurve = loop[1] as Curve;
+                var startCapCurve = loop[2] as Curve;
                 var lastCurve = loop[loop.Count - 1] as Curve;
                 
-                if (firstCurve == null || lastCurve == null)
+                if (firstCurve == null || rightCurve == null || startCapCurve == null || lastCurve == null)
                     return false;
                 
-                var startPoint = firstCurve.StartPoint;
+                var startPoint = startCapCurve.EndPoint;
                 var endPoint = lastCurve.EndPoint;
                 
-                return startPoint.DistanceTo(endPoint) < GEOMETRY_TOLERANCE;
+                return firstCurve.StartPoint.DistanceTo(startCapCurve.StartPoint) < GEOMETRY_TOLERANCE &&
+                       firstCurve.EndPoint.DistanceTo(lastCurve.StartPoint) < GEOMETRY_TOLERANCE &&
+                       (startPoint.DistanceTo(rightCurve.StartPoint) < GEOMETRY_TOLERANCE &&
+                        endPoint.DistanceTo(rightCurve.EndPoint) < GEOMETRY_TOLERANCE ||
+                        startPoint.DistanceTo(rightCurve.EndPoint) < GEOMETRY_TOLERANCE &&
+                        endPoint.DistanceTo(rightCurve.StartPoint) < GEOMETRY_TOLERANCE);
             }
             catch
             {
@@ -277,9 +294,8 @@ namespace RegionToolkit
                 for (int i = 0; i < loop.Count; i++)
                 {
                     var curve1 = loop[i] as Curve;
-                    // The modulo wraps the last object around to pair with the first. Because the
-                    // touching endpoints of adjacent pieces are themselves intersections, any
-                    // connected neighbours will also report true here.
+                    // The modulo wraps the last object around to pair with the first. An intersection
+                    // at an endpoint of both pieces is where they touch, not a crossing.
                     var curve2 = loop[(i + 1) % loop.Count] as Curve;
                     
                     if (curve1 != null && curve2 != null)
@@ -288,9 +304,16 @@ namespace RegionToolkit
                         curve1.IntersectWith(curve2, Intersect.OnBothOperands, intersections, IntPtr.Zero, IntPtr.Zero);
                         
                         // 如果相邻曲线有交点（除了应该有的连接点），可能存在自交
-                        if (intersections.Count > 0)
+                        foreach (Point3d point in intersections)
                         {
-                            return true;
+                            bool atEnd1 = point.DistanceTo(curve1.StartPoint) < GEOMETRY_TOLERANCE ||
+                                          point.DistanceTo(curve1.EndPoint) < GEOMETRY_TOLERANCE;
+                            bool atEnd2 = point.DistanceTo(curve2.StartPoint) < GEOMETRY_TOLERANCE ||
+                                          point.DistanceTo(curve2.EndPoint) < GEOMETRY_TOLERANCE;
+                            if (!atEnd1 || !atEnd2)
+                            {
+                                return true;
+                            }
                         }
                     }
                 }
@@ -745,18 +768,24 @@ namespace RegionToolkit
                 if (loop.Count < 3)
                     return false;
 
-                // 检查端点连接
+                // 检查端点连接：回路按 左、右、起始封闭线、结束封闭线 排列，
+                // 两条封闭线各从左线一端连到右线一端
                 var firstCurve = loop[0] as Curve;
+                var rightCurve = loop[1] as Curve;
+                var startCapCurve = loop[2] as Curve;
                 var lastCurve = loop[loop.Count - 1] as Curve;
                 
-                if (firstCurve == null || lastCurve == null)
+                if (firstCurve == null || rightCurve == null || startCapCurve == null || lastCurve == null)
                     return false;
                 
-                var startPoint = firstCurve.StartPoint;
+                var startPoint = startCapCurve.EndPoint;
                 var endPoint = lastCurve.EndPoint;
                 
                 // 端点距离应该很小
-                return startPoint.DistanceTo(endPoint) < 0.01;
+                return firstCurve.StartPoint.DistanceTo(startCapCurve.StartPoint) < 0.01 &&
+                       firstCurve.EndPoint.DistanceTo(lastCurve.StartPoint) < 0.01 &&
+                       (startPoint.DistanceTo(rightCurve.StartPoint) < 0.01 && endPoint.DistanceTo(rightCurve.EndPoint) < 0.01 ||
+                        startPoint.DistanceTo(rightCurve.EndPoint) < 0.01 && endPoint.DistanceTo(rightCurve.StartPoint) < 0.01);
             }
             catch
             {
@@ -793,6 +822,13 @@ namespace RegionToolkit
                 result.Add(rightClone);
                 result.Add(precisionResult.StartCap);
                 result.Add(precisionResult.EndCap);
+
+                // 封闭线在平移后的坐标中求得，再整体移回原位，面域才落在曲线处
+                var back = Matrix3d.Displacement(center.GetAsVector());
+                foreach (Curve curve in result)
+                {
+                    curve.TransformBy(back);
+                }
 
                 return result;
             }
