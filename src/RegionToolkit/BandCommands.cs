@@ -247,6 +247,11 @@ namespace RegionToolkit
                                 regions = Region.CreateFromCurves(fixedLoop);
                                 if (regions != null && regions.Count > 0)
                                 {
+                                    // 修复后的回路仍在转换后的坐标中，面域同样转换回原始位置
+                                    foreach (Region loopRegion in regions)
+                                    {
+                                        loopRegion.TransformBy(transformBack);
+                                    }
                                     ed.WriteMessage("\n几何修复成功，面域创建成功！");
                                 }
                                 else
@@ -260,6 +265,10 @@ namespace RegionToolkit
                                             regions = Region.CreateFromCurves(multiFix.FixedLoop);
                                             if (regions != null && regions.Count > 0)
                                             {
+                                                foreach (Region loopRegion in regions)
+                                                {
+                                                    loopRegion.TransformBy(transformBack);
+                                                }
                                                 ed.WriteMessage("\n采用策略[{0}]修复成功。", multiFix.SuccessfulStrategy);
                                             }
                                             else
@@ -336,6 +345,11 @@ namespace RegionToolkit
                             new TypedValue((int)DxfCode.ExtendedDataReal, area));
 
                         region.XData = xdata;
+
+                        // 偏移线、封闭线、克隆的中心线和多余的面域都未加入数据库，用完释放
+                        foreach (DBObject piece in loop) piece.Dispose();
+                        if (workingCurve != origCurve) workingCurve.Dispose();
+                        for (int k = 1; k < regions.Count; k++) regions[k].Dispose();
 
                         ed.WriteMessage("\n第 {0} 条曲线：带状面积 = {1:F3}，名称：{2}", i + 1, area, areaName);
                         tr.Commit();
