@@ -125,8 +125,8 @@ namespace RegionToolkit
                 {
                     if (obj is Curve originalCurve)
                     {
-                        // NormalizeCurve returns the original curve object when it fails, so the
-                        // new collection can mix shared and newly created curves.
+                        // NormalizeCurve returns null when it fails, so the new collection holds
+                        // only newly created curves.
                         Curve normalizedCurve = NormalizeCurve(originalCurve, centerPoint);
                         if (normalizedCurve != null)
                         {
@@ -138,9 +138,16 @@ namespace RegionToolkit
                 // 验证归一化后的几何体是否有效
                 if (IsValidGeometry(normalizedLoop))
                 {
+                    // 验证后移回原位（多段线只平移了XY），曲线仍在原始位置
+                    foreach (Curve curve in normalizedLoop)
+                    {
+                        curve.TransformBy(Matrix3d.Displacement(curve is Polyline
+                            ? new Vector3d(centerPoint.X, centerPoint.Y, 0) : centerPoint.GetAsVector()));
+                    }
                     return normalizedLoop;
                 }
                 
+                foreach (DBObject obj in normalizedLoop) obj.Dispose();
                 return null;
             }
             catch
@@ -162,8 +169,8 @@ namespace RegionToolkit
                 {
                     if (obj is Curve originalCurve)
                     {
-                        // EnhanceCurvePrecision also returns the original curve on failure, so the
-                        // result can hold input objects alongside clones.
+                        // EnhanceCurvePrecision also returns null on failure, so the result holds
+                        // only clones.
                         Curve enhancedCurve = EnhanceCurvePrecision(originalCurve);
                         if (enhancedCurve != null)
                         {
@@ -177,6 +184,7 @@ namespace RegionToolkit
                     return enhanced;
                 }
                 
+                foreach (DBObject obj in enhanced) obj.Dispose();
                 return null;
             }
             catch
@@ -279,13 +287,15 @@ namespace RegionToolkit
                     return newPolyline;
                 }
                 
-                // Curves other than Line and Polyline, such as arcs, are cloned without any shift.
-                // In a mixed loop they stay at their original coordinates.
-                return (Curve)originalCurve.Clone();
+                // Curves other than Line and Polyline, such as arcs, are cloned and moved by the
+                // same offset, so a mixed loop stays connected.
+                Curve movedCurve = (Curve)originalCurve.Clone();
+                movedCurve.TransformBy(Matrix3d.Displacement(-centerPoint.GetAsVector()));
+                return movedCurve;
             }
             catch
             {
-                return originalCurve;
+                return null;
             }
         }
         
@@ -353,7 +363,7 @@ namespace RegionToolkit
             }
             catch
             {
-                return originalCurve;
+                return null;
             }
         }
         
@@ -435,9 +445,9 @@ namespace RegionToolkit
         {
             try
             {
-                // Fewer than three curves is rejected, so a single closed polyline never counts as
-                // valid here.
-                if (loop.Count < 3) return false;
+                // An empty loop is rejected. A single closed polyline passes, its start and end
+                // being the same point.
+                if (loop.Count == 0) return false;
                 
                 // 检查几何体是否闭合
                 Curve firstCurve = loop[0] as Curve;
