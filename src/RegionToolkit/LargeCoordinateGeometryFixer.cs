@@ -384,7 +384,7 @@ namespace RegionToolkit
                     if (obj is Curve curve)
                     {
                         // GeometricExtents throws for some curves, for example zero-length ones.
-                        // Any throw drops the whole box and returns a default Extents3d.
+                        // Any throw is passed on, so no rectangle is built from a default box.
                         Extents3d ext = curve.GeometricExtents;
                         
                         minX = Math.Min(minX, ext.MinPoint.X);
@@ -404,7 +404,7 @@ namespace RegionToolkit
             }
             catch
             {
-                return new Extents3d();
+                throw;
             }
         }
         
@@ -434,7 +434,7 @@ namespace RegionToolkit
             }
             catch
             {
-                return new DBObjectCollection();
+                return null;
             }
         }
         
