@@ -215,8 +215,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             _layer = other._layer; _color = other._color; _transparency = other._transparency; _lineWeight = other._lineWeight;
         }
-        public void Highlight() => Highlighted = true;
-        public void Unhighlight() => Highlighted = false;
+        public void Highlight() { AssertOpen(); Highlighted = true; }
+        public void Unhighlight() { AssertOpen(); Highlighted = false; }
+        /// <summary>A drawing's object is open only while a transaction that opened it runs; once that ends it is closed.</summary>
+        private void AssertOpen()
+        {
+            if (Database != null && !Database.TransactionManager.Stack.Any(t => t.Snapshots.ContainsKey(this) || t.Added.Contains(this)))
+                throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.NotOpenForRead);
+        }
 
         public virtual Extents3d GeometricExtents
         {

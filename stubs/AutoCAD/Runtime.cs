@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    public enum ErrorStatus { OK = 0, NotApplicable, InvalidInput, WasErased, NotOpenForWrite, NullObjectId, InvalidKey, KeyNotFound, DuplicateKey, NotImplementedYet, DegenerateGeometry }
+    public enum ErrorStatus { OK = 0, NotApplicable, InvalidInput, WasErased, NotOpenForRead, NotOpenForWrite, NullObjectId, InvalidKey, KeyNotFound, DuplicateKey, NotImplementedYet, DegenerateGeometry }
 
     public class Exception : System.Exception
     {
