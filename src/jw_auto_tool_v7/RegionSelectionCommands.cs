@@ -20,7 +20,9 @@ namespace jw_auto_tool_v7
             Editor ed = doc.Editor;
 
             List<ObjectId> selectedRegionIds = new List<ObjectId>();
-            List<Autodesk.AutoCAD.DatabaseServices.Region> highlighted = new List<Autodesk.AutoCAD.DatabaseServices.Region>();
+            // Ids, not objects: a region is closed once its pick's transaction ends, so it is
+            // reopened in a running transaction to unhighlight it.
+            List<ObjectId> highlighted = new List<ObjectId>();
 
             // 获取单位换算因子
             double unitToM2;
@@ -123,8 +125,8 @@ namespace jw_auto_tool_v7
                         selectedRegionIds.Add(regionId);
 
                     // 去掉旧高亮
-                    foreach (var rg in highlighted)
-                        rg.Unhighlight();
+                    foreach (ObjectId id in highlighted)
+                        ((Entity)tr.GetObject(id, OpenMode.ForRead)).Unhighlight();
                     highlighted.Clear();
 
                     // 高亮所有选中的面域
@@ -134,7 +136,7 @@ namespace jw_auto_tool_v7
                         if (rg != null)
                         {
                             rg.Highlight();
-                            highlighted.Add(rg);
+                            highlighted.Add(id);
                         }
                     }
 
@@ -169,8 +171,12 @@ namespace jw_auto_tool_v7
             }
 
             // 命令结束，取消所有高亮
-            foreach (var rg in highlighted)
-                rg.Unhighlight();
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (ObjectId id in highlighted)
+                    ((Entity)tr.GetObject(id, OpenMode.ForRead)).Unhighlight();
+                tr.Commit();
+            }
 
             ed.WriteMessage("\n命令结束，面域选择已完成。");
         }
