@@ -150,8 +150,13 @@ namespace RegionToolkit.Tests
         {
             Run("CIRCLE", "0,0", "100", "CIRCLE2REG", "L", "", "是");
             var region = Entities<Region>().Single().ObjectId;
+            Run("M-CUSHION", Rectangle(1000, 0, 1000, 500), "100");
+            var cushion = Entities<Solid3d>().Single().ObjectId;
+            Assert.Contains("所选实体没有关联 Region。", Run("PickRegionByFace", "ALL", "", cushion.Handle.ToString()));
+            Assert.Equal(new[] { cushion }, Entities<Solid3d>().Select(s => s.ObjectId));
+
             Assert.Contains("已通过实体拾取反选 Region", Run("PickRegionByFace", "ALL", "", "L"));
-            Assert.Empty(Entities<Solid3d>());
+            Assert.Equal(new[] { cushion }, Entities<Solid3d>().Select(s => s.ObjectId));
             Assert.Equal(new[] { region }, HostFixture.Ui(() => CoreApp.DocumentManager.MdiActiveDocument.Editor.SelectImplied().Value.GetObjectIds()));
         }
 

@@ -85,8 +85,17 @@ namespace jw_auto_tool_v7
 
             PromptEntityResult per = ed.GetEntity(peo);
             if (per.Status != PromptStatus.OK)
+            {
+                // 取消拾取时也删除临时实体
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    tr.GetObject(faceSolidId, OpenMode.ForWrite).Erase();
+                    tr.Commit();
+                }
                 return;
+            }
 
+            bool selected = false;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 DBObject obj = tr.GetObject(per.ObjectId, OpenMode.ForRead);
@@ -101,17 +110,17 @@ namespace jw_auto_tool_v7
                         Handle regionHandle = new Handle(Convert.ToInt64(handleStr, 16));
                         ObjectId regionId = db.GetObjectId(false, regionHandle, 0);
                         ed.SetImpliedSelection(new ObjectId[] { regionId });
+                        selected = true;
                     }
-                    // The picked solid is erased whether or not it carried XData, so the picked
-                    // solid does not stay in the drawing; a solid that is not picked stays.
-                    s.UpgradeOpen();
-                    s.Erase();
                 }
+                // Only the temporary solid made above is erased, whichever solid was picked; the
+                // user's own solids stay.
+                tr.GetObject(faceSolidId, OpenMode.ForWrite).Erase();
 
                 tr.Commit();
             }
 
-            ed.WriteMessage("\n操作完成：已通过实体拾取反选 Region。");
+            ed.WriteMessage(selected ? "\n操作完成：已通过实体拾取反选 Region。" : "\n所选实体没有关联 Region。");
         }
     }
 }
