@@ -1,5 +1,6 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Xunit;
 using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -127,8 +128,11 @@ namespace RegionToolkit.Tests
         public void CopySelectedInPlaceCopiesSnapsTheEndsTogetherAndJoinsThem()
         {
             Line("0,0", "1000,0"); Line("1030,20", "1030,500"); Line("1000,520", "0,520");
+            Run("CIRCLE", "5000,0", "100", "CIRCLE2REG", "L", "", "是");
             var output = Run("CopySelectedInPlace", "ALL", "", "");
-            Assert.Contains("共处理 3 个对象，执行了 3 次对齐操作。", output);
+            Assert.Contains("共处理 3 个对象，执行了 2 次对齐操作。", output);
+            Assert.Contains("不支持的实体类型", output);
+            Assert.Single(Entities<Region>());
             Assert.Equal(3, Entities<Line>().Count);
             var joined = Entities<Polyline>().Single();
             Assert.Equal(2480, joined.Length, 6);
@@ -143,6 +147,24 @@ namespace RegionToolkit.Tests
             Run("CopySelectedInPlace", "ALL", "", "N");
             Assert.Empty(Entities<Line>());
             Assert.Equal(1480, Entities<Polyline>().Single().Length, 6);
+        }
+
+        [Fact]
+        public void CopySelectedInPlaceSnapsToTheEndOfAnEllipticalArc()
+        {
+            HostFixture.Ui(() =>
+            {
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var arc = new Ellipse(Point3d.Origin, Vector3d.ZAxis, new Vector3d(1000, 0, 0), 0.5, System.Math.PI / 2, System.Math.PI);
+                    ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(arc);
+                    tr.AddNewlyCreatedDBObject(arc, true);
+                    tr.Commit();
+                }
+            });
+            Line("-1030,-20", "-1030,-1000");
+            Run("CopySelectedInPlace", "ALL", "", "N");
+            Assert.Equal(0, Entities<Line>().Single().StartPoint.DistanceTo(new Point3d(-1000, 0, 0)), 6);
         }
 
         [Fact]

@@ -89,6 +89,7 @@ namespace jw_auto_tool_v7
                     if (s3d == Point3d.Origin && e3d == Point3d.Origin)
                     {
                         ed.WriteMessage($"\n警告: 不支持的实体类型 - ID: {oid}");
+                        if (doClone) entWork.Erase();   // 已加入模型空间的克隆体删掉，免得叠在原对象上
                         continue;
                     }
 
@@ -130,7 +131,6 @@ namespace jw_auto_tool_v7
                     {
                         Restart = false;
                         Point3d curEnd = cur1.End;
-                        totalTransform++;
 
                         for (int j = 0; j < workingEnts.Count; j++)
                         {
@@ -165,10 +165,13 @@ namespace jw_auto_tool_v7
                                     // A pure translation: cur2 keeps its shape and only shifts, so
                                     // its other end moves by the same vector.
                                     cur2.Entity.TransformBy(Matrix3d.Displacement(disp));
+                                    totalTransform++;
 
                                     // ==== 关键：变换完成后再“立刻”取最新的 Start/End ====
                                     cur2.Start = GetStartPoint(cur2.Entity, ed);
                                     cur2.End = GetEndPoint(cur2.Entity, ed);
+                                    // 移到接点上的是 cur2 的终点时对调，让 End 仍是链的自由端，下一步先试它而不是接点
+                                    if (k == 2 || k == 6) { Point3d t = cur2.Start; cur2.Start = cur2.End; cur2.End = t; }
 
                                     cur2.Used = true;
                                     // MyEntity is a class, so this write-back only reassigns the
@@ -234,8 +237,8 @@ namespace jw_auto_tool_v7
                     return new Point3d(circle.Center.X + circle.Radius, circle.Center.Y, circle.Center.Z);
 
                 case Ellipse ellipse:
-                    // 椭圆没有单一端点，可以尝试返回某一特定点
-                    return ellipse.GetPointAtParameter(0);
+                    // 椭圆（弧）取起始参数处的点；整椭圆起点与终点重合
+                    return ellipse.GetPointAtParameter(ellipse.StartParam);
 
                 default:
                     ed?.WriteMessage($"\n警告: 无法获取起点的实体类型: {ent.GetType().Name}");
@@ -262,8 +265,8 @@ namespace jw_auto_tool_v7
                     return new Point3d(circle.Center.X - circle.Radius, circle.Center.Y, circle.Center.Z);
 
                 case Ellipse ellipse:
-                    // 椭圆没有单一端点，可以尝试返回某一特定点
-                    return ellipse.GetPointAtParameter(1);
+                    // 椭圆（弧）取终止参数处的点；整椭圆起点与终点重合
+                    return ellipse.GetPointAtParameter(ellipse.EndParam);
 
                 default:
                     ed?.WriteMessage($"\n警告: 无法获取终点的实体类型: {ent.GetType().Name}");
