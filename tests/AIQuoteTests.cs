@@ -65,6 +65,16 @@ namespace RegionToolkit.Tests
             Click("发送", () => Chat().Contains("🤖 （本地服务替身）"), () => Find<TextBox>(t => !t.Multiline).Text = "地面怎么组价");
             Assert.Contains("👤 地面怎么组价", HostFixture.Ui(Chat));
             Assert.Contains("收到您的问题“地面怎么组价”", HostFixture.Ui(Chat));
+            // a second question sent while the first is pending: both questions and both replies stay
+            Click("发送", () => Regex.Matches(Chat(), "收到您的问题").Count == 3, () =>
+            {
+                Find<TextBox>(t => !t.Multiline).Text = "墙面";
+                Button("发送").PerformClick();
+                Find<TextBox>(t => !t.Multiline).Text = "顶棚";
+            });
+            foreach (var text in new[] { "👤 墙面", "👤 顶棚", "“墙面”", "“顶棚”" })
+                Assert.Contains(text, HostFixture.Ui(Chat));
+            Assert.DoesNotContain("正在思考中", HostFixture.Ui(Chat));
             bool Toggle()
             {
                 var split = Find<SplitContainer>(c => true);

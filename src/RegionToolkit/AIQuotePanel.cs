@@ -380,11 +380,11 @@ namespace RegionToolkit
                     {
                         if (_rtbChat.Lines.Length > 0)
                         {
-                            // Cuts the chat text back to just before the last "thinking"
-                            // placeholder. If that marker is missing, LastIndexOf returns -1 and
-                            // Substring throws. Reassigning Text also drops any formatting in the
-                            // RichTextBox.
-                            _rtbChat.Text = _rtbChat.Text.Substring(0, _rtbChat.Text.LastIndexOf("🤖 正在思考中..."));
+                            // Removes the last "thinking" placeholder line only, so the messages
+                            // and replies after it stay. If that marker is missing, LastIndexOf
+                            // returns -1 and Remove throws. Reassigning Text also drops any
+                            // formatting in the RichTextBox.
+                            _rtbChat.Text = _rtbChat.Text.Remove(_rtbChat.Text.LastIndexOf("🤖 正在思考中..."), "🤖 正在思考中...\n".Length);
                         }
                         AppendChat("🤖", aiReply);
                     }));
@@ -395,7 +395,7 @@ namespace RegionToolkit
                     {
                         if (_rtbChat.Lines.Length > 0)
                         {
-                            _rtbChat.Text = _rtbChat.Text.Substring(0, _rtbChat.Text.LastIndexOf("🤖 正在思考中..."));
+                            _rtbChat.Text = _rtbChat.Text.Remove(_rtbChat.Text.LastIndexOf("🤖 正在思考中..."), "🤖 正在思考中...\n".Length);
                         }
                         AppendChat("🤖", "抱歉，AI服务暂时不可用：" + ex.Message);
                     }));
@@ -428,7 +428,7 @@ namespace RegionToolkit
                     {
                         message = userMessage,
                         project_description = "AI组价助手，专门帮助用户进行工程项目的组价和报价咨询。",
-                        project_features = _txtProjectFeatures.Text?.Trim() ?? ""
+                        project_features = (string)Invoke(new Func<string>(() => _txtProjectFeatures.Text?.Trim() ?? ""))
                     };
 
                     var json = JsonConvert.SerializeObject(requestData);
@@ -512,7 +512,8 @@ namespace RegionToolkit
             try
             {
                 int successCount = 0;
-                int totalCount = _projectItems.Count;
+                var items = _projectItems;
+                int totalCount = items.Count;
                 
                 Debug.WriteLine($"开始处理 {totalCount} 个项目");
                 
@@ -520,9 +521,9 @@ namespace RegionToolkit
                 // that adds about 1.5 s on top of request time. Items without a name or with
                 // quantity <= 0 are skipped without a pause and count toward the total but not
                 // toward successes.
-                for (int i = 0; i < _projectItems.Count; i++)
+                for (int i = 0; i < items.Count; i++)
                 {
-                    var item = _projectItems[i];
+                    var item = items[i];
                     Debug.WriteLine($"处理项目 {i+1}: {item.Name}, 工程量: {item.Quantity}, 单位: {item.Unit}");
                     
                     if (string.IsNullOrEmpty(item.Name) || item.Quantity <= 0)
