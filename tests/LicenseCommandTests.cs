@@ -114,17 +114,23 @@ namespace RegionToolkit.Tests
         public void TestServerAsksTheServiceForEachSampleCodeAndAllAreRefused()
         {
             var printed = new StringBuilder();
-            Action<string> seen = t => { lock (printed) printed.Append(t); };
+            var threads = new System.Collections.Generic.HashSet<int>();
+            Action<string> seen = t => { lock (printed) { printed.Append(t); if (t.Contains("结果：")) threads.Add(Thread.CurrentThread.ManagedThreadId); } };
             Host.Printed += seen;
             try
             {
                 Run("TESTSERVER");
                 for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end; Thread.Sleep(50))
-                    lock (printed) if (printed.ToString().Split(new[] { "结果：NotLicensed" }, StringSplitOptions.None).Length == 5) break;
+                    lock (printed) if (printed.ToString().Split(new[] { "   结果：NotLicensed" }, StringSplitOptions.None).Length == 5) break;
+                // LicenseTest's own TESTLICENSE (the command name is kept by LicenseCommands), called as the host would
+                Answering(f => DialogResult.OK, () => { new LicenseTest().TestLicense(); return ""; }, () => { lock (printed) return printed.ToString().Contains("验证结果："); });
             }
             finally { Host.Printed -= seen; }
             Assert.Contains("测试内测码：NETWORK_ERROR", printed.ToString());
-            Assert.Equal(5, printed.ToString().Split(new[] { "结果：NotLicensed" }, StringSplitOptions.None).Length);
+            Assert.Equal(5, printed.ToString().Split(new[] { "   结果：NotLicensed" }, StringSplitOptions.None).Length);
+            Assert.Contains("测试内测码验证结果：NotLicensed", printed.ToString());
+            // the service's answers are written to the Editor on the host's UI thread
+            Assert.Equal(new[] { HostFixture.Ui(() => Thread.CurrentThread.ManagedThreadId) }, threads);
         }
     }
 }

@@ -39,18 +39,20 @@ namespace RegionToolkit
                 ed.WriteMessage("\n\n2. 测试内测码验证...");
                 
                 string testCode = "TEST123456"; // 测试内测码
-                Task.Run(async () =>
+                // Starts on the command's thread: the validation runs on the thread pool and the
+                // await comes back here, so the Editor is written from the main thread.
+                new Func<Task>(async () =>
                 {
                     try
                     {
-                        var status = await LicenseChecker.ValidateLicenseAsync(testCode, false);
+                        var status = await Task.Run(() => LicenseChecker.ValidateLicenseAsync(testCode, false));
                         doc.Editor.WriteMessage($"\n   测试内测码验证结果：{status}");
                     }
                     catch (Exception ex)
                     {
                         doc.Editor.WriteMessage($"\n   测试内测码验证异常：{ex.Message}");
                     }
-                });
+                })();
 
                 // 3. 显示内测状态对话框
                 ed.WriteMessage("\n\n3. 显示内测状态对话框...");
@@ -85,18 +87,19 @@ namespace RegionToolkit
                 foreach (var code in testCodes)
                 {
                     ed.WriteMessage($"\n测试内测码：{code}");
-                    Task.Run(async () =>
+                    // As in TESTLICENSE: validated on the thread pool, written on the main thread.
+                    new Func<Task>(async () =>
                     {
                         try
                         {
-                            var status = await LicenseChecker.ValidateLicenseAsync(code, false);
+                            var status = await Task.Run(() => LicenseChecker.ValidateLicenseAsync(code, false));
                             doc.Editor.WriteMessage($"\n   结果：{status}");
                         }
                         catch (Exception ex)
                         {
                             doc.Editor.WriteMessage($"\n   异常：{ex.Message}");
                         }
-                    });
+                    })();
                 }
             }
             catch (Exception ex)
