@@ -69,8 +69,8 @@ namespace RegionToolkit
             if (ent.ExtensionDictionary.IsNull)
             {
                 // Creating the dictionary requires write access; an entity opened for read is
-                // upgraded here.
-                ent.UpgradeOpen();
+                // upgraded here, one already open for write is left as it is.
+                if (!ent.IsWriteEnabled) ent.UpgradeOpen();
                 ent.CreateExtensionDictionary();
             }
 
