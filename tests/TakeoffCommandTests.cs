@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Xunit;
 
 namespace RegionToolkit.Tests
@@ -105,6 +106,17 @@ namespace RegionToolkit.Tests
             Assert.Equal(2, marks.Count);
             Assert.All(marks, m => Assert.Equal("COUNT_INFO 柱子 个", string.Join(" ", m.GetXDataForApplication("COUNT_INFO").AsArray().Select(tv => tv.Value))));
             Assert.Contains("柱子|个|2|1", SummaryRows());
+        }
+
+        [Fact]
+        public void TldInsMarkPlacesTheMarkAtThePointPickedInTheCurrentUcs()
+        {
+            var ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            HostFixture.Ui(() => ed.CurrentUserCoordinateSystem = Matrix3d.Displacement(new Vector3d(1000, 2000, 0)));
+            try { Run("TLDMAKEBLOCK", "TLDINSMARK", "50,60"); }
+            finally { HostFixture.Ui(() => ed.CurrentUserCoordinateSystem = Matrix3d.Identity); }
+            var mark = Entities<BlockReference>().Single();
+            Assert.Equal(new[] { 1050.0, 2060.0 }, new[] { mark.Position.X, mark.Position.Y });
         }
 
         [Fact]

@@ -69,9 +69,9 @@ namespace RegionToolkit
 
                 BlockTableRecord ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace],
                                                                      OpenMode.ForWrite);
-                // Inserted at scale 1 and rotation 0, with the picked point used as is in world
-                // coordinates.
-                BlockReference br = new BlockReference(ppr.Value, bt[BlockName]);
+                // Inserted at scale 1 and rotation 0, with the picked point turned from the
+                // current UCS into world coordinates.
+                BlockReference br = new BlockReference(ppr.Value.TransformBy(ed.CurrentUserCoordinateSystem), bt[BlockName]);
                 ms.AppendEntity(br);
                 tr.AddNewlyCreatedDBObject(br, true);
                 tr.Commit();

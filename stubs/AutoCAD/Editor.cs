@@ -207,6 +207,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Document Document => _doc;
         public event SelectionAddedEventHandler SelectionAdded;
+        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) => Host.Print(message);
         public void WriteMessage(string message, params object[] parameter) => Host.Print(string.Format(message, parameter));
