@@ -105,7 +105,7 @@ namespace RegionToolkit.Tests
             var marks = Entities<BlockReference>();
             Assert.Equal(2, marks.Count);
             Assert.All(marks, m => Assert.Equal("COUNT_INFO 柱子 个", string.Join(" ", m.GetXDataForApplication("COUNT_INFO").AsArray().Select(tv => tv.Value))));
-            Assert.Contains("柱子|个|2|1", SummaryRows());
+            Assert.Contains("柱子|个|2|2", SummaryRows());
         }
 
         [Fact]

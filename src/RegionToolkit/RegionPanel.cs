@@ -580,14 +580,15 @@ namespace RegionToolkit
         /// <summary>
         /// Rebuilds both grids from model space. A first transaction covers bands, named Regions,
         /// area polylines and line entities and fills the summary. A second transaction collects
-        /// COUNT_INFO marks and appends them through AddToSummary. The order matters: AddToSummary
-        /// merges into summary rows that the first pass already created.
+        /// COUNT_INFO marks and appends them through AddToSummary, which merges only into count
+        /// rows, so a count named like an area or length row gets a row of its own.
         /// </summary>
         internal void RefreshData()
         {
             // 清空现有数据
             _grid.Rows.Clear();
             _gridSummary.Rows.Clear();
+            _countItems.Clear();
 
             // 用于汇总的字典
             var summaryDict = new Dictionary<string, (int count, double sumArea, string unit)>();
@@ -1073,8 +1074,8 @@ namespace RegionToolkit
                     Unit = kvp.Value.unit,
                     MarkedObjects = kvp.Value.markedObjects
                 };
-                // _countItems is appended on every refresh. Only the delete paths remove entries
-                // from it.
+                // _countItems is cleared with the grids at the start of each refresh and rebuilt
+                // here.
                 _countItems.Add(countItem);
 
                 // A count row's quantity cell holds an int, not formatted text. The Tag is the
@@ -1188,8 +1189,8 @@ namespace RegionToolkit
                     {
                         r.Selected = true;
                         // Scrolls to each matched row in turn, so the view ends on the row of the
-                        // last matched id.
-                        _grid.FirstDisplayedScrollingRowIndex = r.Index;
+                        // last matched id. A row hidden by the detail filter cannot be scrolled to.
+                        if (r.Visible) _grid.FirstDisplayedScrollingRowIndex = r.Index;
                         break;
                     }
         }
@@ -2744,7 +2745,10 @@ namespace RegionToolkit
             ids = ids.Where(id => !id.IsNull && id.IsValid).ToArray();
             
             // 设置隐含选择
-            ed.SetImpliedSelection(ids);
+            // If this throws (an erased id, say), the flag is cleared first, or every later call
+            // would return at the check above.
+            try { ed.SetImpliedSelection(ids); }
+            catch { RegionCommands.InternalSelChanging = false; throw; }
             
             // 使用Highlight方法
             using (var tr = doc.TransactionManager.StartTransaction())
@@ -2764,8 +2768,9 @@ namespace RegionToolkit
             }
             
             // 刷新屏幕显示
+            // Started on the main thread, so the delay comes back to it before the Editor is used.
             if (ids.Length != 0) // 只有在有对象时才刷新
-                Task.Run(async () =>
+                new Func<Task>(async () =>
                 {
                     await Task.Delay(50);
                     try
@@ -2773,7 +2778,7 @@ namespace RegionToolkit
                         Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor?.UpdateScreen();
                     }
                     catch { }
-                });
+                })();
             
             // The flag is cleared synchronously, before the delayed screen update runs.
             RegionCommands.InternalSelChanging = false;
@@ -2833,7 +2838,7 @@ namespace RegionToolkit
                             foreach (DataGridViewRow row in _gridSummary.Rows)
                             {
                                 // Null cell values become empty fields in string.Join.
-                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 8).Select(i => row.Cells[i].Value)));
+                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 8).Select(i => CsvField(row.Cells[i].Value))));
                             }
                         }
                         else
@@ -2841,7 +2846,7 @@ namespace RegionToolkit
                             writer.WriteLine("序号,名称,单位,工程量汇总,图元数量");
                             foreach (DataGridViewRow row in _gridSummary.Rows)
                             {
-                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 5).Select(i => row.Cells[i].Value)));
+                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 5).Select(i => CsvField(row.Cells[i].Value))));
                             }
                         }
                     }
@@ -2852,6 +2857,16 @@ namespace RegionToolkit
                     MessageBox.Show("导出汇总数据失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
+        }
+
+        /// <summary>
+        /// A CSV field: quoted, with its quotes doubled, when it holds a comma, a quote or a line
+        /// break; otherwise as it is.
+        /// </summary>
+        private static string CsvField(object value)
+        {
+            string text = value?.ToString() ?? "";
+            return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
@@ -2882,7 +2897,7 @@ namespace RegionToolkit
                         writer.WriteLine("序号,名称,单位,工程量明细");
                         foreach (DataGridViewRow row in _grid.Rows)
                         {
-                            writer.WriteLine(string.Join(",", Enumerable.Range(0, 4).Select(i => row.Cells[i].Value)));
+                            writer.WriteLine(string.Join(",", Enumerable.Range(0, 4).Select(i => CsvField(row.Cells[i].Value))));
                         }
                     }
                     MessageBox.Show("明细数据导出完成！", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -2926,7 +2941,7 @@ namespace RegionToolkit
                             writer.WriteLine("序号,名称,单位,工程量汇总,图元数量,清单编码与名称,综合单价(元/㎡),合价(元)");
                             foreach (DataGridViewRow row in _gridSummary.Rows)
                             {
-                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 8).Select(i => row.Cells[i].Value)));
+                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 8).Select(i => CsvField(row.Cells[i].Value))));
                             }
                         }
                         else
@@ -2934,7 +2949,7 @@ namespace RegionToolkit
                             writer.WriteLine("序号,名称,单位,工程量汇总,图元数量");
                             foreach (DataGridViewRow row in _gridSummary.Rows)
                             {
-                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 5).Select(i => row.Cells[i].Value)));
+                                writer.WriteLine(string.Join(",", Enumerable.Range(0, 5).Select(i => CsvField(row.Cells[i].Value))));
                             }
                         }
 
@@ -2943,7 +2958,7 @@ namespace RegionToolkit
                         writer.WriteLine("序号,名称,单位,工程量明细");
                         foreach (DataGridViewRow row in _grid.Rows)
                         {
-                            writer.WriteLine(string.Join(",", Enumerable.Range(0, 4).Select(i => row.Cells[i].Value)));
+                            writer.WriteLine(string.Join(",", Enumerable.Range(0, 4).Select(i => CsvField(row.Cells[i].Value))));
                         }
                     }
                     MessageBox.Show("完整报表导出完成！", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -3114,9 +3129,9 @@ namespace RegionToolkit
         }
         
         /// <summary>
-        /// Merges a count into the summary row with the same name, compared case-sensitively, or
-        /// appends a new row. The quantity cell holds an integer count, and the Count column of a
-        /// new row starts at 1 and is not incremented on a merge.
+        /// Merges a count into the count row with the same name, compared case-sensitively, or
+        /// appends a new row. The quantity cell holds an integer count, and the Count column holds
+        /// the number of marks, which is the same count.
         /// </summary>
         private void AddToSummary(string name, int count, string unit)
         {
@@ -3126,11 +3141,14 @@ namespace RegionToolkit
                 for (int i = 0; i < _gridSummary.Rows.Count; i++)
                 {
                     var row = _gridSummary.Rows[i];
-                    if (row.Cells["Name"].Value?.ToString() == name)
+                    // Only a count row (an int quantity) takes the merge; an area or length row of
+                    // the same name holds formatted text.
+                    if (row.Cells["Name"].Value?.ToString() == name && row.Cells["SumArea"].Value is int)
                     {
                         // 更新现有项目的数量
                         int currentCount = int.Parse(row.Cells["SumArea"].Value?.ToString() ?? "0");
                         row.Cells["SumArea"].Value = currentCount + count;
+                        row.Cells["Count"].Value = currentCount + count;
                         
                         System.Diagnostics.Debug.WriteLine($"更新汇总行: {name} - {currentCount + count}");
                         return;
@@ -3138,7 +3156,7 @@ namespace RegionToolkit
                 }
                 
                 // 添加新的汇总行
-                int newIndex = _gridSummary.Rows.Add(_gridSummary.Rows.Count + 1, name, unit, count, 1);
+                int newIndex = _gridSummary.Rows.Add(_gridSummary.Rows.Count + 1, name, unit, count, count);
                 _gridSummary.Rows[newIndex].Tag = name;
                 
                 System.Diagnostics.Debug.WriteLine($"添加新汇总行: {name} - {count} {unit}");
