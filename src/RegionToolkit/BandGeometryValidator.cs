@@ -252,7 +252,7 @@ namespace RegionToolkit
             }
         }
 
-        private static bool IsLoopClosed(DBObjectCollection loop)
+        private static bool IsLoopClosed(DBObjectCollection loop, double tolerance = GEOMETRY_TOLERANCE)
         {
             // Fewer than three objects can't enclose an area. The loop is ordered left, right,
             // start cap, end cap: each cap must leave one end of the left curve and reach one end
@@ -273,12 +273,12 @@ namespace RegionToolkit
                 var startPoint = startCapCurve.EndPoint;
                 var endPoint = lastCurve.EndPoint;
                 
-                return firstCurve.StartPoint.DistanceTo(startCapCurve.StartPoint) < GEOMETRY_TOLERANCE &&
-                       firstCurve.EndPoint.DistanceTo(lastCurve.StartPoint) < GEOMETRY_TOLERANCE &&
-                       (startPoint.DistanceTo(rightCurve.StartPoint) < GEOMETRY_TOLERANCE &&
-                        endPoint.DistanceTo(rightCurve.EndPoint) < GEOMETRY_TOLERANCE ||
-                        startPoint.DistanceTo(rightCurve.EndPoint) < GEOMETRY_TOLERANCE &&
-                        endPoint.DistanceTo(rightCurve.StartPoint) < GEOMETRY_TOLERANCE);
+                return firstCurve.StartPoint.DistanceTo(startCapCurve.StartPoint) < tolerance &&
+                       firstCurve.EndPoint.DistanceTo(lastCurve.StartPoint) < tolerance &&
+                       (startPoint.DistanceTo(rightCurve.StartPoint) < tolerance &&
+                        endPoint.DistanceTo(rightCurve.EndPoint) < tolerance ||
+                        startPoint.DistanceTo(rightCurve.EndPoint) < tolerance &&
+                        endPoint.DistanceTo(rightCurve.StartPoint) < tolerance);
             }
             catch
             {
@@ -762,35 +762,8 @@ namespace RegionToolkit
         /// </summary>
         private static bool IsValidGeometry(DBObjectCollection loop)
         {
-            try
-            {
-                // 基本检查：几何体必须存在
-                if (loop.Count < 3)
-                    return false;
-
-                // 检查端点连接：回路按 左、右、起始封闭线、结束封闭线 排列，
-                // 两条封闭线各从左线一端连到右线一端
-                var firstCurve = loop[0] as Curve;
-                var rightCurve = loop[1] as Curve;
-                var startCapCurve = loop[2] as Curve;
-                var lastCurve = loop[loop.Count - 1] as Curve;
-                
-                if (firstCurve == null || rightCurve == null || startCapCurve == null || lastCurve == null)
-                    return false;
-                
-                var startPoint = startCapCurve.EndPoint;
-                var endPoint = lastCurve.EndPoint;
-                
-                // 端点距离应该很小
-                return firstCurve.StartPoint.DistanceTo(startCapCurve.StartPoint) < 0.01 &&
-                       firstCurve.EndPoint.DistanceTo(lastCurve.StartPoint) < 0.01 &&
-                       (startPoint.DistanceTo(rightCurve.StartPoint) < 0.01 && endPoint.DistanceTo(rightCurve.EndPoint) < 0.01 ||
-                        startPoint.DistanceTo(rightCurve.EndPoint) < 0.01 && endPoint.DistanceTo(rightCurve.StartPoint) < 0.01);
-            }
-            catch
-            {
-                return false;
-            }
+            // 端点连接按 IsLoopClosed 检查（左、右、起始封闭线、结束封闭线），端点距离小于 0.01 即可
+            return IsLoopClosed(loop, 0.01);
         }
 
         /// <summary>
