@@ -34,7 +34,7 @@ namespace RegionToolkit
         static PaletteSet _aiPs;
         static AIQuotePanel _aiPanel;
 
-        //---- 新增：插件实例与文档/编辑器句柄
+        //---- 插件实例与文档/编辑器句柄
         static RegionCommands _inst;
         static Document _doc;
         static Editor   _ed;
