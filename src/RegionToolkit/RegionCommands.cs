@@ -22,7 +22,7 @@ namespace RegionToolkit
     public class RegionCommands : IExtensionApplication
     {
         //---- 单位开关 0=自动 4=mm 6=m
-        internal static int UnitOverride = 0x06;
+        internal static int UnitOverride = (int)UnitsValue.Meters;
 
         //---- 面域素材：标注图层
         const string LabelLayer = "REGION-NAME-LBL";
@@ -400,7 +400,7 @@ namespace RegionToolkit
         [CommandMethod("SETUNITMM")]
         public void SetUnitMM()
         {
-            UnitOverride = 4;   // 强制 mm
+            UnitOverride = (int)UnitsValue.Millimeters;   // 强制 mm
             if (_panel != null)
             {
                 _panel.RefreshData();
@@ -412,7 +412,7 @@ namespace RegionToolkit
         [CommandMethod("SETUNITM")]
         public void SetUnitM()
         {
-            UnitOverride = 6;   // 强制 m
+            UnitOverride = (int)UnitsValue.Meters;   // 强制 m
             if (_panel != null)
             {
                 _panel.RefreshData();

@@ -608,8 +608,8 @@ namespace RegionToolkit
             int unitToUse = (RegionCommands.UnitOverride > 0) ? RegionCommands.UnitOverride : (int)db.Insunits;
             // The header shows both an area and a length unit, because one column carries both
             // kinds of quantity.
-            string detailAreaHeader = unitToUse == 4 ? "工程量明细(mm²/mm)" : "工程量明细(m²/m)";
-            string summaryAreaHeader = unitToUse == 4 ? "工程量汇总(mm²/mm)" : "工程量汇总(m²/m)";
+            string detailAreaHeader = unitToUse == (int)UnitsValue.Millimeters ? "工程量明细(mm²/mm)" : "工程量明细(m²/m)";
+            string summaryAreaHeader = unitToUse == (int)UnitsValue.Millimeters ? "工程量汇总(mm²/mm)" : "工程量汇总(m²/m)";
 
             // 更新列标题
             _grid.Columns["Area"].HeaderText = detailAreaHeader;
@@ -634,7 +634,7 @@ namespace RegionToolkit
                             string unit;
                             string format;
 
-                            if (unitToUse == 4)
+                            if (unitToUse == (int)UnitsValue.Millimeters)
                             {
                                 sumArea = bandData.Area;
                                 unit = "mm²";
@@ -691,7 +691,7 @@ namespace RegionToolkit
                         string unit;
                         string format;
 
-                        if (unitToUse == 4)
+                        if (unitToUse == (int)UnitsValue.Millimeters)
                         {
                             sumArea = area;
                             unit = "mm²";
@@ -851,7 +851,7 @@ namespace RegionToolkit
                                     string polyUnit;
                                     string polyFormat;
 
-                                    if (unitToUse == 4)
+                                    if (unitToUse == (int)UnitsValue.Millimeters)
                                     {
                                         polySumArea = polygonArea;
                                         polyUnit = "mm²";
@@ -949,7 +949,7 @@ namespace RegionToolkit
                         if (actualXDataKeyForName == "AREA_DRAW" || actualXDataKeyForName == "DRAWAREA")
                         {
                             // AREA_DRAW是面积边界多段线
-                            if (unitToUse == 4)
+                            if (unitToUse == (int)UnitsValue.Millimeters)
                             {
                                 lengthOrArea = lengthValue;
                                 unit = "mm²";
@@ -966,7 +966,7 @@ namespace RegionToolkit
                         else // LENGTH_DRAW 或其他线类图元
                         {
                             // 线类图元：存储的是长度值
-                            if (unitToUse == 4)
+                            if (unitToUse == (int)UnitsValue.Millimeters)
                             {
                                 lengthOrArea = lengthValue;
                                 unit = "mm";
