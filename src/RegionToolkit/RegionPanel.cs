@@ -600,7 +600,7 @@ namespace RegionToolkit
             var db = doc.Database;
             // Line entities are looked up first under EXTRACTED_LENGTH, then LENGTH_DRAW, then
             // AREA_DRAW.
-            string areaXDataKey = "EXTRACTED_LENGTH";
+            string lineXDataKey = "EXTRACTED_LENGTH";
 
             // A positive RegionCommands.UnitOverride wins over the drawing's INSUNITS. The value 4
             // is millimetres in AutoCAD's UnitsValue enum. Every other value is displayed in
@@ -886,7 +886,7 @@ namespace RegionToolkit
 
                         // 4. 处理线段持续长度标记
                         // 尝试读取XData获取长度信息
-                        var lineXData = ent.GetXDataForApplication(areaXDataKey);
+                        var lineXData = ent.GetXDataForApplication(lineXDataKey);
 
                         // 如果没有指定key，尝试其他可能的key
                         string actualXDataKeyForName = "EXTRACTED_LENGTH";
