@@ -627,7 +627,7 @@ namespace RegionToolkit
                     // 1. 处理带状面积
                     if (ent is Region && BandDataExtractor.IsBandRegion(ent))
                     {
-                        var bandData = BandDataExtractor.ExtractBandData((Region)ent, tr, db);
+                        var bandData = BandDataExtractor.ExtractBandData(ent, tr, db);
                         if (bandData != null)
                         {
                             double sumArea;
@@ -991,14 +991,13 @@ namespace RegionToolkit
                         _grid.Rows[newIndex].Tag = objId; // 存储ObjectId
 
                         // 添加到汇总表
-                        var sumDictName = !string.IsNullOrEmpty(actualName) ? actualName : ent.GetType().Name;
-                        if (summaryDict.TryGetValue(sumDictName, out var summaryData))
+                        if (summaryDict.TryGetValue(name, out var summaryData))
                         {
-                            summaryDict[sumDictName] = (summaryData.count + 1, summaryData.sumArea + lengthOrArea, unit);
+                            summaryDict[name] = (summaryData.count + 1, summaryData.sumArea + lengthOrArea, unit);
                         }
                         else
                         {
-                            summaryDict[sumDictName] = (1, lengthOrArea, unit);
+                            summaryDict[name] = (1, lengthOrArea, unit);
                         }
                     }
                 }
