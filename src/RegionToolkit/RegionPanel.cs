@@ -3560,7 +3560,7 @@ namespace RegionToolkit
             int regionActualDeleted = 0;
             int hatchActualDeleted = 0;
             int annotationActualDeleted = 0;
-            int checkActualDeleted = 0;
+            int otherActualDeleted = 0;
             
             using (doc.LockDocument())
             {
@@ -3576,7 +3576,7 @@ namespace RegionToolkit
                     var otherIdsToDelete = new List<ObjectId>();
 
                     // 收集待删实体的句柄、名称和范围，用于后续匹配
-                    var nameMatchSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var handlesToDelete = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var nameExtentList = new List<Tuple<string, Extents3d>>();
 
                     foreach (ObjectId id in idsToDelete)
@@ -3591,7 +3591,7 @@ namespace RegionToolkit
                             otherIdsToDelete.Add(id);
 
                         // 收集待删实体的句柄（用于Binding和Annotation匹配）
-                        nameMatchSet.Add(id.Handle.ToString());
+                        handlesToDelete.Add(id.Handle.ToString());
 
                         // 收集名称字符串
                         var entName = RegionXDataHelper.GetName(ent);
@@ -3642,10 +3642,10 @@ namespace RegionToolkit
                             // A binding record counts when any handle it lists belongs to a
                             // requested entity.
                             for (int i = 0; i < handleStrings.Count && !anyAssociated; i++)
-                                if (nameMatchSet.Contains(handleStrings[i])) anyAssociated = true;
+                                if (handlesToDelete.Contains(handleStrings[i])) anyAssociated = true;
 
                             // 多段线本身待删且带有面积XData时，同样视为关联
-                            if (!anyAssociated && nameMatchSet.Contains(bobjId.Handle.ToString()))
+                            if (!anyAssociated && handlesToDelete.Contains(bobjId.Handle.ToString()))
                             {
                                 var xdataTlHmj = poly.GetXDataForApplication("TL_HMJ");
                                 var xdataAreaDraw = poly.GetXDataForApplication("AREA_DRAW");
@@ -3707,7 +3707,7 @@ namespace RegionToolkit
 
                         bool hasMatchingHandle = false;
                         for (int i = 0; i < annotHandleStrings.Count && !hasMatchingHandle; i++)
-                            if (nameMatchSet.Contains(annotHandleStrings[i])) hasMatchingHandle = true;
+                            if (handlesToDelete.Contains(annotHandleStrings[i])) hasMatchingHandle = true;
 
                         // When a label references any requested handle, every Hatch it references
                         // is queued as well, not only the matching one.
@@ -3803,7 +3803,7 @@ namespace RegionToolkit
 
                             entOther.UpgradeOpen();
                             entOther.Erase(true);
-                            checkActualDeleted++;
+                            otherActualDeleted++;
                         }
                         catch
                         {
@@ -3814,7 +3814,7 @@ namespace RegionToolkit
                                 if (ents != null && !ents.IsErased)
                                 {
                                     ents.Erase(true);
-                                    checkActualDeleted++;
+                                    otherActualDeleted++;
                                 }
                             }
                             catch { }
@@ -3853,7 +3853,7 @@ namespace RegionToolkit
                                     if (tv.TypeCode == 1005) // AnnotationHandleCode
                                     {
                                         var hs = tv.Value as string;
-                                        if (hs != null && nameMatchSet.Contains(hs))
+                                        if (hs != null && handlesToDelete.Contains(hs))
                                         {
                                             shouldDeleteAnnotation = true;
                                             break;
