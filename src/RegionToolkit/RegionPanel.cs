@@ -3220,13 +3220,13 @@ namespace RegionToolkit
                             continue;
 
                         // 检查这条Polyline是否有匹配选中名称的XData
-                        var xdata2 = openPoly.GetXDataForApplication("TL_HMJ");
-                        var xdata3 = openPoly.GetXDataForApplication("AREA_DRAW");
-                        var xdata4 = openPoly.GetXDataForApplication("DRAWAREA");
-                        if (xdata2 != null || xdata3 != null || xdata4 != null)
+                        var xdataTlHmj = openPoly.GetXDataForApplication("TL_HMJ");
+                        var xdataAreaDraw = openPoly.GetXDataForApplication("AREA_DRAW");
+                        var xdataDrawArea = openPoly.GetXDataForApplication("DRAWAREA");
+                        if (xdataTlHmj != null || xdataAreaDraw != null || xdataDrawArea != null)
                         {
                             string nameInside = null;
-                            ResultBuffer useXdata = xdata2 ?? xdata3 ?? xdata4;
+                            ResultBuffer useXdata = xdataTlHmj ?? xdataAreaDraw ?? xdataDrawArea;
                             // Takes the first non-null 1000 string from the first application
                             // present, in the order TL_HMJ, AREA_DRAW, DRAWAREA.
                             foreach (TypedValue tv in useXdata)
@@ -3245,9 +3245,9 @@ namespace RegionToolkit
                                 idsToDelete.Add(id);
                             }
                         }
-                        xdata2?.Dispose();
-                        xdata3?.Dispose();
-                        xdata4?.Dispose();
+                        xdataTlHmj?.Dispose();
+                        xdataAreaDraw?.Dispose();
+                        xdataDrawArea?.Dispose();
                     }
                     
                     tr.Commit();
@@ -3451,14 +3451,14 @@ namespace RegionToolkit
                                 continue;
                             
                             // 检查这条Polyline是否有匹配选中名称的XData
-                            var xdata2 = openPoly.GetXDataForApplication("TL_HMJ");
-                            var xdata3 = openPoly.GetXDataForApplication("AREA_DRAW");
-                            var xdata4 = openPoly.GetXDataForApplication("DRAWAREA");
-                            if (xdata2 == null && xdata3 == null && xdata4 == null)
+                            var xdataTlHmj = openPoly.GetXDataForApplication("TL_HMJ");
+                            var xdataAreaDraw = openPoly.GetXDataForApplication("AREA_DRAW");
+                            var xdataDrawArea = openPoly.GetXDataForApplication("DRAWAREA");
+                            if (xdataTlHmj == null && xdataAreaDraw == null && xdataDrawArea == null)
                                 continue;
                             
                             string nameInside = null;
-                            ResultBuffer useXdata = xdata2 ?? xdata3 ?? xdata4;
+                            ResultBuffer useXdata = xdataTlHmj ?? xdataAreaDraw ?? xdataDrawArea;
                             foreach (TypedValue tv in useXdata)
                             {
                                 if (tv.TypeCode == 1000)
@@ -3477,9 +3477,9 @@ namespace RegionToolkit
                             }
                             // These Dispose calls are skipped on the break above, so a matched
                             // polyline's buffers are not disposed.
-                            xdata2?.Dispose();
-                            xdata3?.Dispose();
-                            xdata4?.Dispose();
+                            xdataTlHmj?.Dispose();
+                            xdataAreaDraw?.Dispose();
+                            xdataDrawArea?.Dispose();
                         } // end foreach entity
                         
                         tr.Commit();
