@@ -3206,9 +3206,9 @@ namespace RegionToolkit
                 // 遍历模型空间中的所有图元，找到名称匹配的
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    var bt = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                    var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                     
-                    foreach (ObjectId id in bt)
+                    foreach (ObjectId id in btr)
                     {
                         var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                         
@@ -3439,9 +3439,9 @@ namespace RegionToolkit
                     
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
-                        var bt = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                        var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                         
-                        foreach (ObjectId id in bt)
+                        foreach (ObjectId id in btr)
                         {
                             var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                             
