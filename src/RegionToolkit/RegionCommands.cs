@@ -379,7 +379,7 @@ namespace RegionToolkit
 
         /// <summary>框选 Region 并在面板中高亮，用于快速核对</summary>
         [CommandMethod("SELECTREGION")]
-        public void SelectRegionTest()
+        public void SelectRegion()
         {
             var ed = Application.DocumentManager.MdiActiveDocument.Editor;
             var filter = new SelectionFilter(
