@@ -401,7 +401,6 @@ namespace RegionToolkit
                     ResultBufferEnumerator debugEnum = xdata.GetEnumerator();
                     while (debugEnum.MoveNext())
                     {
-                        TypedValue tv = debugEnum.Current;
                         xdataCount++;
                     }
                     System.Diagnostics.Debug.WriteLine($"UpdateBandName: 未找到名称字段，XData包含 {xdataCount} 个元素");
