@@ -15,6 +15,18 @@ using Autodesk.AutoCAD.EditorInput; // 添加EditorInput命名空间以访问Edi
 
 namespace RegionToolkit
 {
+    public class CountItem
+    {
+        public string Name { get; set; } = "";
+        public int Count { get; set; } = 0;
+        public string Unit { get; set; } = "";
+        public List<ObjectId> MarkedObjects { get; set; } = new List<ObjectId>();
+        /// <summary>
+        /// The time is local and set when the object is constructed, not when it is saved.
+        /// </summary>
+        public DateTime CreateTime { get; set; } = DateTime.Now;
+    }
+
     /// <summary>
     /// 带状面积数据提取工具类
     /// 用于从DWG中提取带状面积数据
