@@ -600,7 +600,7 @@ namespace RegionToolkit
             var db = doc.Database;
             // Line entities are looked up first under EXTRACTED_LENGTH, then LENGTH_DRAW, then
             // AREA_DRAW.
-            string areaXDataKey = "EXTRACTED_LENGTH";
+            string lineXDataKey = "EXTRACTED_LENGTH";
 
             // A positive RegionCommands.UnitOverride wins over the drawing's INSUNITS. The value 4
             // is millimetres in AutoCAD's UnitsValue enum. Every other value is displayed in
@@ -608,8 +608,8 @@ namespace RegionToolkit
             int unitToUse = (RegionCommands.UnitOverride > 0) ? RegionCommands.UnitOverride : (int)db.Insunits;
             // The header shows both an area and a length unit, because one column carries both
             // kinds of quantity.
-            string detailAreaHeader = unitToUse == 4 ? "工程量明细(mm²/mm)" : "工程量明细(m²/m)";
-            string summaryAreaHeader = unitToUse == 4 ? "工程量汇总(mm²/mm)" : "工程量汇总(m²/m)";
+            string detailAreaHeader = unitToUse == (int)UnitsValue.Millimeters ? "工程量明细(mm²/mm)" : "工程量明细(m²/m)";
+            string summaryAreaHeader = unitToUse == (int)UnitsValue.Millimeters ? "工程量汇总(mm²/mm)" : "工程量汇总(m²/m)";
 
             // 更新列标题
             _grid.Columns["Area"].HeaderText = detailAreaHeader;
@@ -627,14 +627,14 @@ namespace RegionToolkit
                     // 1. 处理带状面积
                     if (ent is Region && BandDataExtractor.IsBandRegion(ent))
                     {
-                        var bandData = BandDataExtractor.ExtractBandData((Region)ent, tr, db);
+                        var bandData = BandDataExtractor.ExtractBandData(ent, tr, db);
                         if (bandData != null)
                         {
                             double sumArea;
                             string unit;
                             string format;
 
-                            if (unitToUse == 4)
+                            if (unitToUse == (int)UnitsValue.Millimeters)
                             {
                                 sumArea = bandData.Area;
                                 unit = "mm²";
@@ -691,7 +691,7 @@ namespace RegionToolkit
                         string unit;
                         string format;
 
-                        if (unitToUse == 4)
+                        if (unitToUse == (int)UnitsValue.Millimeters)
                         {
                             sumArea = area;
                             unit = "mm²";
@@ -851,7 +851,7 @@ namespace RegionToolkit
                                     string polyUnit;
                                     string polyFormat;
 
-                                    if (unitToUse == 4)
+                                    if (unitToUse == (int)UnitsValue.Millimeters)
                                     {
                                         polySumArea = polygonArea;
                                         polyUnit = "mm²";
@@ -886,7 +886,7 @@ namespace RegionToolkit
 
                         // 4. 处理线段持续长度标记
                         // 尝试读取XData获取长度信息
-                        var lineXData = ent.GetXDataForApplication(areaXDataKey);
+                        var lineXData = ent.GetXDataForApplication(lineXDataKey);
 
                         // 如果没有指定key，尝试其他可能的key
                         string actualXDataKeyForName = "EXTRACTED_LENGTH";
@@ -949,7 +949,7 @@ namespace RegionToolkit
                         if (actualXDataKeyForName == "AREA_DRAW" || actualXDataKeyForName == "DRAWAREA")
                         {
                             // AREA_DRAW是面积边界多段线
-                            if (unitToUse == 4)
+                            if (unitToUse == (int)UnitsValue.Millimeters)
                             {
                                 lengthOrArea = lengthValue;
                                 unit = "mm²";
@@ -966,7 +966,7 @@ namespace RegionToolkit
                         else // LENGTH_DRAW 或其他线类图元
                         {
                             // 线类图元：存储的是长度值
-                            if (unitToUse == 4)
+                            if (unitToUse == (int)UnitsValue.Millimeters)
                             {
                                 lengthOrArea = lengthValue;
                                 unit = "mm";
@@ -991,14 +991,13 @@ namespace RegionToolkit
                         _grid.Rows[newIndex].Tag = objId; // 存储ObjectId
 
                         // 添加到汇总表
-                        var sumDictName = !string.IsNullOrEmpty(actualName) ? actualName : ent.GetType().Name;
-                        if (summaryDict.TryGetValue(sumDictName, out var summaryData))
+                        if (summaryDict.TryGetValue(name, out var summaryData))
                         {
-                            summaryDict[sumDictName] = (summaryData.count + 1, summaryData.sumArea + lengthOrArea, unit);
+                            summaryDict[name] = (summaryData.count + 1, summaryData.sumArea + lengthOrArea, unit);
                         }
                         else
                         {
-                            summaryDict[sumDictName] = (1, lengthOrArea, unit);
+                            summaryDict[name] = (1, lengthOrArea, unit);
                         }
                     }
                 }
@@ -3207,9 +3206,9 @@ namespace RegionToolkit
                 // 遍历模型空间中的所有图元，找到名称匹配的
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    var bt = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                    var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                     
-                    foreach (ObjectId id in bt)
+                    foreach (ObjectId id in btr)
                     {
                         var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                         
@@ -3221,13 +3220,13 @@ namespace RegionToolkit
                             continue;
 
                         // 检查这条Polyline是否有匹配选中名称的XData
-                        var xdata2 = openPoly.GetXDataForApplication("TL_HMJ");
-                        var xdata3 = openPoly.GetXDataForApplication("AREA_DRAW");
-                        var xdata4 = openPoly.GetXDataForApplication("DRAWAREA");
-                        if (xdata2 != null || xdata3 != null || xdata4 != null)
+                        var xdataTlHmj = openPoly.GetXDataForApplication("TL_HMJ");
+                        var xdataAreaDraw = openPoly.GetXDataForApplication("AREA_DRAW");
+                        var xdataDrawArea = openPoly.GetXDataForApplication("DRAWAREA");
+                        if (xdataTlHmj != null || xdataAreaDraw != null || xdataDrawArea != null)
                         {
                             string nameInside = null;
-                            ResultBuffer useXdata = xdata2 ?? xdata3 ?? xdata4;
+                            ResultBuffer useXdata = xdataTlHmj ?? xdataAreaDraw ?? xdataDrawArea;
                             // Takes the first non-null 1000 string from the first application
                             // present, in the order TL_HMJ, AREA_DRAW, DRAWAREA.
                             foreach (TypedValue tv in useXdata)
@@ -3246,9 +3245,9 @@ namespace RegionToolkit
                                 idsToDelete.Add(id);
                             }
                         }
-                        xdata2?.Dispose();
-                        xdata3?.Dispose();
-                        xdata4?.Dispose();
+                        xdataTlHmj?.Dispose();
+                        xdataAreaDraw?.Dispose();
+                        xdataDrawArea?.Dispose();
                     }
                     
                     tr.Commit();
@@ -3440,9 +3439,9 @@ namespace RegionToolkit
                     
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
-                        var bt = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                        var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                         
-                        foreach (ObjectId id in bt)
+                        foreach (ObjectId id in btr)
                         {
                             var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                             
@@ -3452,14 +3451,14 @@ namespace RegionToolkit
                                 continue;
                             
                             // 检查这条Polyline是否有匹配选中名称的XData
-                            var xdata2 = openPoly.GetXDataForApplication("TL_HMJ");
-                            var xdata3 = openPoly.GetXDataForApplication("AREA_DRAW");
-                            var xdata4 = openPoly.GetXDataForApplication("DRAWAREA");
-                            if (xdata2 == null && xdata3 == null && xdata4 == null)
+                            var xdataTlHmj = openPoly.GetXDataForApplication("TL_HMJ");
+                            var xdataAreaDraw = openPoly.GetXDataForApplication("AREA_DRAW");
+                            var xdataDrawArea = openPoly.GetXDataForApplication("DRAWAREA");
+                            if (xdataTlHmj == null && xdataAreaDraw == null && xdataDrawArea == null)
                                 continue;
                             
                             string nameInside = null;
-                            ResultBuffer useXdata = xdata2 ?? xdata3 ?? xdata4;
+                            ResultBuffer useXdata = xdataTlHmj ?? xdataAreaDraw ?? xdataDrawArea;
                             foreach (TypedValue tv in useXdata)
                             {
                                 if (tv.TypeCode == 1000)
@@ -3478,9 +3477,9 @@ namespace RegionToolkit
                             }
                             // These Dispose calls are skipped on the break above, so a matched
                             // polyline's buffers are not disposed.
-                            xdata2?.Dispose();
-                            xdata3?.Dispose();
-                            xdata4?.Dispose();
+                            xdataTlHmj?.Dispose();
+                            xdataAreaDraw?.Dispose();
+                            xdataDrawArea?.Dispose();
                         } // end foreach entity
                         
                         tr.Commit();
@@ -3561,7 +3560,7 @@ namespace RegionToolkit
             int regionActualDeleted = 0;
             int hatchActualDeleted = 0;
             int annotationActualDeleted = 0;
-            int checkActualDeleted = 0;
+            int otherActualDeleted = 0;
             
             using (doc.LockDocument())
             {
@@ -3577,7 +3576,7 @@ namespace RegionToolkit
                     var otherIdsToDelete = new List<ObjectId>();
 
                     // 收集待删实体的句柄、名称和范围，用于后续匹配
-                    var nameMatchSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var handlesToDelete = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var nameExtentList = new List<Tuple<string, Extents3d>>();
 
                     foreach (ObjectId id in idsToDelete)
@@ -3592,7 +3591,7 @@ namespace RegionToolkit
                             otherIdsToDelete.Add(id);
 
                         // 收集待删实体的句柄（用于Binding和Annotation匹配）
-                        nameMatchSet.Add(id.Handle.ToString());
+                        handlesToDelete.Add(id.Handle.ToString());
 
                         // 收集名称字符串
                         var entName = RegionXDataHelper.GetName(ent);
@@ -3643,10 +3642,10 @@ namespace RegionToolkit
                             // A binding record counts when any handle it lists belongs to a
                             // requested entity.
                             for (int i = 0; i < handleStrings.Count && !anyAssociated; i++)
-                                if (nameMatchSet.Contains(handleStrings[i])) anyAssociated = true;
+                                if (handlesToDelete.Contains(handleStrings[i])) anyAssociated = true;
 
                             // 多段线本身待删且带有面积XData时，同样视为关联
-                            if (!anyAssociated && nameMatchSet.Contains(bobjId.Handle.ToString()))
+                            if (!anyAssociated && handlesToDelete.Contains(bobjId.Handle.ToString()))
                             {
                                 var xdataTlHmj = poly.GetXDataForApplication("TL_HMJ");
                                 var xdataAreaDraw = poly.GetXDataForApplication("AREA_DRAW");
@@ -3708,7 +3707,7 @@ namespace RegionToolkit
 
                         bool hasMatchingHandle = false;
                         for (int i = 0; i < annotHandleStrings.Count && !hasMatchingHandle; i++)
-                            if (nameMatchSet.Contains(annotHandleStrings[i])) hasMatchingHandle = true;
+                            if (handlesToDelete.Contains(annotHandleStrings[i])) hasMatchingHandle = true;
 
                         // When a label references any requested handle, every Hatch it references
                         // is queued as well, not only the matching one.
@@ -3804,7 +3803,7 @@ namespace RegionToolkit
 
                             entOther.UpgradeOpen();
                             entOther.Erase(true);
-                            checkActualDeleted++;
+                            otherActualDeleted++;
                         }
                         catch
                         {
@@ -3815,7 +3814,7 @@ namespace RegionToolkit
                                 if (ents != null && !ents.IsErased)
                                 {
                                     ents.Erase(true);
-                                    checkActualDeleted++;
+                                    otherActualDeleted++;
                                 }
                             }
                             catch { }
@@ -3854,7 +3853,7 @@ namespace RegionToolkit
                                     if (tv.TypeCode == 1005) // AnnotationHandleCode
                                     {
                                         var hs = tv.Value as string;
-                                        if (hs != null && nameMatchSet.Contains(hs))
+                                        if (hs != null && handlesToDelete.Contains(hs))
                                         {
                                             shouldDeleteAnnotation = true;
                                             break;
