@@ -183,13 +183,13 @@ namespace RegionToolkit
                         GetEndpoints(cb, out b0, out b1);
 
                         // 根据距离判断连接方式
-                        bool endA0ToA1_is_aligned = a0.DistanceTo(b0) <= a0.DistanceTo(b1);
+                        bool sameDirection = a0.DistanceTo(b0) <= a0.DistanceTo(b1);
 
-                        Line endLine1 = endA0ToA1_is_aligned
+                        Line endLine1 = sameDirection
                           ? new Line(a0, b0)   // A起点 ↔ B起点
                           : new Line(a0, b1);   // A起点 ↔ B终点
 
-                        Line endLine2 = endA0ToA1_is_aligned
+                        Line endLine2 = sameDirection
                           ? new Line(a1, b1)   // A终点 ↔ B终点
                           : new Line(a1, b0);   // A终点 ↔ B起点
 
