@@ -736,8 +736,8 @@ namespace RegionToolkit
                             return;
                         }
 
-                        var xRcd = entity.GetXDataForApplication("TLM");
-                        if (xRcd == null)
+                        var xdata = entity.GetXDataForApplication("TLM");
+                        if (xdata == null)
                         {
                             ed.WriteMessage("\n更新带状面积名称：缺少XData");
                             return;
@@ -750,7 +750,7 @@ namespace RegionToolkit
 
                         // The buffer is rebuilt value by value so that handles, reals and order
                         // are kept. Only the second ASCII string changes.
-                        foreach (TypedValue tv in xRcd)
+                        foreach (TypedValue tv in xdata)
                         {
                             if (tv.TypeCode == (int)DxfCode.ExtendedDataAsciiString)
                             {
