@@ -193,14 +193,12 @@ namespace RegionToolkit
                           ? new Line(a1, b1)   // A终点 ↔ B终点
                           : new Line(a1, b0);   // A终点 ↔ B起点
 
-                        Line a = endLine1;
-                        Line b = endLine2;
                         // 组成封闭回路
                         DBObjectCollection loop = new DBObjectCollection();
                         loop.Add(ca);
                         loop.Add(cb);
-                        loop.Add(a);
-                        loop.Add(b);
+                        loop.Add(endLine1);
+                        loop.Add(endLine2);
 
                         // === 几何验证和修复优化 ===
                         BandGeometryValidationResult validation =
@@ -241,7 +239,7 @@ namespace RegionToolkit
                             ed.WriteMessage("\n尝试修复几何问题...");
 
                             // 尝试几何修复
-                            var fixedLoop = BandGeometryValidator.TryFixGeometry(ca, cb, a, b);
+                            var fixedLoop = BandGeometryValidator.TryFixGeometry(ca, cb, endLine1, endLine2);
                             try
                             {
                                 regions = Region.CreateFromCurves(fixedLoop);
@@ -257,7 +255,7 @@ namespace RegionToolkit
                                 else
                                 {
                                     // === 扩展修复策略：尝试力度更高的方案 ===
-                                    RepairResult multiFix = BandGeometryRepair.TryMultipleRepairStrategies(ca, cb, a, b);
+                                    RepairResult multiFix = BandGeometryRepair.TryMultipleRepairStrategies(ca, cb, endLine1, endLine2);
                                     if (multiFix.Success)
                                     {
                                         try
