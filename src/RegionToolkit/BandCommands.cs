@@ -492,8 +492,10 @@ namespace RegionToolkit
                 Point3d endPoint = curve.EndPoint;
 
                 // 检查任一坐标的绝对值是否超过 10^6
-                return Math.Abs(startPoint.X) > 1e6 || Math.Abs(startPoint.Y) > 1e6 ||
-                       Math.Abs(endPoint.X) > 1e6 || Math.Abs(endPoint.Y) > 1e6;
+                return Math.Abs(startPoint.X) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD ||
+                       Math.Abs(startPoint.Y) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD ||
+                       Math.Abs(endPoint.X) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD ||
+                       Math.Abs(endPoint.Y) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD;
             }
             catch
             {

@@ -374,7 +374,7 @@ namespace RegionToolkit
                 var rightEnd = rightCurve.EndPoint;
 
                 // 检查坐标值是否超过阈值（避免浮点精度问题导致零面积）
-                double threshold = 1000000.0; // 100万
+                double threshold = LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD; // 100万
                 return Math.Abs(leftStart.X) > threshold ||
                        Math.Abs(leftStart.Y) > threshold ||
                        Math.Abs(leftEnd.X) > threshold ||
@@ -574,10 +574,10 @@ namespace RegionToolkit
                 // point gets its own factor, so points in one curve can end up with different
                 // scales. For example, a relative point (2000000, 500000) becomes (1000000,
                 // 250000).
-                if (maxRelative > 1000000.0)
+                if (maxRelative > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD)
                 {
                     // 如果相对坐标仍然过大，进行缩放
-                    var scaleFactor = 1000000.0 / maxRelative;
+                    var scaleFactor = LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD / maxRelative;
                     relativeX *= scaleFactor;
                     relativeY *= scaleFactor;
                 }
