@@ -200,7 +200,6 @@ namespace RegionToolkit
                         loop.Add(endLine1);
                         loop.Add(endLine2);
 
-                        // === 几何验证和修复优化 ===
                         BandGeometryValidationResult validation =
                             BandGeometryValidator.ValidateOffsetCurves(ca, cb, workingCurve, wFull);
 
@@ -231,7 +230,6 @@ namespace RegionToolkit
                         }
                         catch
                         {
-                            // === 增强的错误诊断 ===
                             BandGeometryDiagnosis diagnosis =
                                 BandGeometryValidator.DiagnoseRegionCreationFailure(loop);
 
@@ -477,7 +475,6 @@ namespace RegionToolkit
             }
         }
 
-        // === 统一的大坐标检测方法 ===
         /// <summary>
         /// 检测几何对象是否存在大坐标问题（坐标绝对值 > 10^6）
         /// </summary>
