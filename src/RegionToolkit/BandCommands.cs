@@ -183,26 +183,23 @@ namespace RegionToolkit
                         GetEndpoints(cb, out b0, out b1);
 
                         // 根据距离判断连接方式
-                        bool endA0ToA1_is_aligned = a0.DistanceTo(b0) <= a0.DistanceTo(b1);
+                        bool sameDirection = a0.DistanceTo(b0) <= a0.DistanceTo(b1);
 
-                        Line endLine1 = endA0ToA1_is_aligned
+                        Line endLine1 = sameDirection
                           ? new Line(a0, b0)   // A起点 ↔ B起点
                           : new Line(a0, b1);   // A起点 ↔ B终点
 
-                        Line endLine2 = endA0ToA1_is_aligned
+                        Line endLine2 = sameDirection
                           ? new Line(a1, b1)   // A终点 ↔ B终点
                           : new Line(a1, b0);   // A终点 ↔ B起点
 
-                        Line a = endLine1;
-                        Line b = endLine2;
                         // 组成封闭回路
                         DBObjectCollection loop = new DBObjectCollection();
                         loop.Add(ca);
                         loop.Add(cb);
-                        loop.Add(a);
-                        loop.Add(b);
+                        loop.Add(endLine1);
+                        loop.Add(endLine2);
 
-                        // === 几何验证和修复优化 ===
                         BandGeometryValidationResult validation =
                             BandGeometryValidator.ValidateOffsetCurves(ca, cb, workingCurve, wFull);
 
@@ -233,7 +230,6 @@ namespace RegionToolkit
                         }
                         catch
                         {
-                            // === 增强的错误诊断 ===
                             BandGeometryDiagnosis diagnosis =
                                 BandGeometryValidator.DiagnoseRegionCreationFailure(loop);
 
@@ -241,7 +237,7 @@ namespace RegionToolkit
                             ed.WriteMessage("\n尝试修复几何问题...");
 
                             // 尝试几何修复
-                            var fixedLoop = BandGeometryValidator.TryFixGeometry(ca, cb, a, b);
+                            var fixedLoop = BandGeometryValidator.TryFixGeometry(ca, cb, endLine1, endLine2);
                             try
                             {
                                 regions = Region.CreateFromCurves(fixedLoop);
@@ -257,7 +253,7 @@ namespace RegionToolkit
                                 else
                                 {
                                     // === 扩展修复策略：尝试力度更高的方案 ===
-                                    RepairResult multiFix = BandGeometryRepair.TryMultipleRepairStrategies(ca, cb, a, b);
+                                    RepairResult multiFix = BandGeometryRepair.TryMultipleRepairStrategies(ca, cb, endLine1, endLine2);
                                     if (multiFix.Success)
                                     {
                                         try
@@ -479,7 +475,6 @@ namespace RegionToolkit
             }
         }
 
-        // === 统一的大坐标检测方法 ===
         /// <summary>
         /// 检测几何对象是否存在大坐标问题（坐标绝对值 > 10^6）
         /// </summary>
@@ -494,8 +489,10 @@ namespace RegionToolkit
                 Point3d endPoint = curve.EndPoint;
 
                 // 检查任一坐标的绝对值是否超过 10^6
-                return Math.Abs(startPoint.X) > 1e6 || Math.Abs(startPoint.Y) > 1e6 ||
-                       Math.Abs(endPoint.X) > 1e6 || Math.Abs(endPoint.Y) > 1e6;
+                return Math.Abs(startPoint.X) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD ||
+                       Math.Abs(startPoint.Y) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD ||
+                       Math.Abs(endPoint.X) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD ||
+                       Math.Abs(endPoint.Y) > LargeCoordinateGeometryFixer.LARGE_COORDINATE_THRESHOLD;
             }
             catch
             {
@@ -736,8 +733,8 @@ namespace RegionToolkit
                             return;
                         }
 
-                        var xRcd = entity.GetXDataForApplication("TLM");
-                        if (xRcd == null)
+                        var xdata = entity.GetXDataForApplication("TLM");
+                        if (xdata == null)
                         {
                             ed.WriteMessage("\n更新带状面积名称：缺少XData");
                             return;
@@ -750,7 +747,7 @@ namespace RegionToolkit
 
                         // The buffer is rebuilt value by value so that handles, reals and order
                         // are kept. Only the second ASCII string changes.
-                        foreach (TypedValue tv in xRcd)
+                        foreach (TypedValue tv in xdata)
                         {
                             if (tv.TypeCode == (int)DxfCode.ExtendedDataAsciiString)
                             {
