@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using ADBModifyModeFlags = Autodesk.AutoCAD.DatabaseServices.OpenMode;   // 简短别名
 
 namespace RegionToolkit
 {
@@ -67,7 +66,7 @@ namespace RegionToolkit
                 // ▪ 打开模型空间
                 var ms = (BlockTableRecord)tr
                     .GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db),
-                               ADBModifyModeFlags.ForWrite);
+                               OpenMode.ForWrite);
 
                 // ▪ 用集合存放克隆出的 Curve，供生成 Region 使用
                 var regionCol = new DBObjectCollection();
@@ -77,7 +76,7 @@ namespace RegionToolkit
                 foreach (ObjectId id in psr.Value.GetObjectIds())
                 {
                     // ③ 打开 Circle、克隆、生成 Region
-                    var srcCircle = tr.GetObject(id, ADBModifyModeFlags.ForRead) as Circle;
+                    var srcCircle = tr.GetObject(id, OpenMode.ForRead) as Circle;
                     if (srcCircle == null) { failed++; continue; }
 
                     // 克隆得到 Curve
