@@ -80,7 +80,7 @@ namespace RegionToolkit
                             if (pl != null && pl.Closed)
                             {
                                 // 使用 Clone 得到未加入数据库的新对象
-                                inputCollection.Add(((Curve)pl).Clone() as DBObject);
+                                inputCollection.Add(pl.Clone() as DBObject);
                             }
                             else failed++;
                         }
@@ -372,7 +372,7 @@ namespace RegionToolkit
                     // Curves are cloned so the temporary region is built from objects outside the
                     // database, leaving the boundary curves untouched.
                     if (tr.GetObject(id, OpenMode.ForRead) is Curve c)
-                        tmp.Add(((Curve)c.Clone()) as DBObject);
+                        tmp.Add(c.Clone() as DBObject);
                 }
                 DBObjectCollection regs = Region.CreateFromCurves(tmp);
                 foreach (DBObject o in tmp) o.Dispose();
