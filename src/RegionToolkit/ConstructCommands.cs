@@ -231,12 +231,12 @@ namespace RegionToolkit
         {
             Region r = (Region)tr.GetObject(regionId, OpenMode.ForRead);
             // The hatch goes into whatever space owns the region, not always model space.
-            BlockTableRecord ms = (BlockTableRecord)tr.GetObject(r.OwnerId, OpenMode.ForWrite);
+            BlockTableRecord ownerSpace = (BlockTableRecord)tr.GetObject(r.OwnerId, OpenMode.ForWrite);
 
             ObjectId visLayerId = EnsureVisLayer(db, tr);
 
             Hatch h = new Hatch();
-            ms.AppendEntity(h);
+            ownerSpace.AppendEntity(h);
             tr.AddNewlyCreatedDBObject(h, true);
 
             // 显式设置图层和颜色
@@ -284,7 +284,7 @@ namespace RegionToolkit
             var curveIds = new List<ObjectId>(); 
             // Associative loops refer to curves by ObjectId, so each exploded curve is cloned into
             // the region's owner space first; the exploded curve itself is then disposed.
-            foreach (Curve c in curves) { var cc = (Curve)c.Clone(); c.Dispose(); ms.AppendEntity(cc); tr.AddNewlyCreatedDBObject(cc, true); curveIds.Add(cc.ObjectId); }
+            foreach (Curve c in curves) { var cc = (Curve)c.Clone(); c.Dispose(); ownerSpace.AppendEntity(cc); tr.AddNewlyCreatedDBObject(cc, true); curveIds.Add(cc.ObjectId); }
             var loops = JoinCurvesByLoop(tr, curveIds);
             foreach (var loop in loops) { h.AppendLoop(HatchLoopTypes.Default, loop); }
             h.EvaluateHatch(true);
