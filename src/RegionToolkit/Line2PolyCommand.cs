@@ -196,7 +196,7 @@ namespace RegionToolkit
             pool.Remove(loop[0]);
 
             // 所有绘图统一用的逆平移矩阵（原点系 → 原坐标）
-            Matrix3d ucsToWorld = Matrix3d.Displacement(-shift);
+            Matrix3d fromOrigin = Matrix3d.Displacement(-shift);
 
             while (pool.Count > 0)
             {
@@ -237,16 +237,16 @@ namespace RegionToolkit
                 }
 
                 // 补线失败 → 画红点（原坐标系）
-                Point3d humanPt = head.TransformBy(ucsToWorld);
+                Point3d drawingPt = head.TransformBy(fromOrigin);
                 using (Transaction tr = ed.Document.Database.TransactionManager.StartTransaction())
                 {
                     BlockTableRecord btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(ed.Document.Database), OpenMode.ForWrite);
-                    DBPoint pt = new DBPoint(humanPt) { ColorIndex = 1 };
+                    DBPoint pt = new DBPoint(drawingPt) { ColorIndex = 1 };
                     btr.AppendEntity(pt);
                     tr.AddNewlyCreatedDBObject(pt, true);
                     tr.Commit();
                 }
-                ed.WriteMessage($"\n❌ 断点：{humanPt}  (原图坐标，已放红点)");
+                ed.WriteMessage($"\n❌ 断点：{drawingPt}  (原图坐标，已放红点)");
                 return null;
             }
 
