@@ -25,11 +25,11 @@ namespace RegionToolkit
             var db = doc.Database;
 
             // ▪ ① 提示用户先选择目标 Circle
-            var tvz = new TypedValue[]
+            var filterValues = new TypedValue[]
             {
                 new TypedValue((int)DxfCode.Start, "CIRCLE")   // 仅接受 Circle
             };
-            var filter = new SelectionFilter(tvz);
+            var filter = new SelectionFilter(filterValues);
 
             var pso = new PromptSelectionOptions
             {
