@@ -111,7 +111,7 @@ namespace RegionToolkit
             ed.WriteMessage($"\n✅ LINES2POLY 完成，顶点数：{pl.NumberOfVertices}");
         }
 
-        // 1. 自动打断：放完全内存版
+        // 1. 自动打断
         static void AutoBreakAtIntersections(List<Curve> src)
         {
             // Split parameters are collected per curve in a set, so the same crossing reported
@@ -182,7 +182,7 @@ namespace RegionToolkit
             set.Add(t);
         }
 
-        // 2. 按下一段起点循环添加其他段线==核心方法，构建一个由线段组成的闭合循环。 == ！！！！警告：内存版（含断点提示+自动补线）！！！！
+        // 2. 按下一段起点循环添加其他段线==核心方法，构建一个由线段组成的闭合循环（含断点提示+自动补线）。
         static List<Curve> OrderCurvesIntoLoop(List<Curve> segs,
                                       Editor ed,
                                       Vector3d shift)   // 传入平移量
