@@ -80,7 +80,7 @@ namespace RegionToolkit
                             if (pl != null && pl.Closed)
                             {
                                 // 使用 Clone 得到未加入数据库的新对象
-                                inputCollection.Add(((Curve)pl).Clone() as DBObject);
+                                inputCollection.Add(pl.Clone() as DBObject);
                             }
                             else failed++;
                         }
@@ -231,12 +231,12 @@ namespace RegionToolkit
         {
             Region r = (Region)tr.GetObject(regionId, OpenMode.ForRead);
             // The hatch goes into whatever space owns the region, not always model space.
-            BlockTableRecord ms = (BlockTableRecord)tr.GetObject(r.OwnerId, OpenMode.ForWrite);
+            BlockTableRecord ownerSpace = (BlockTableRecord)tr.GetObject(r.OwnerId, OpenMode.ForWrite);
 
             ObjectId visLayerId = EnsureVisLayer(db, tr);
 
             Hatch h = new Hatch();
-            ms.AppendEntity(h);
+            ownerSpace.AppendEntity(h);
             tr.AddNewlyCreatedDBObject(h, true);
 
             // 显式设置图层和颜色
@@ -284,7 +284,7 @@ namespace RegionToolkit
             var curveIds = new List<ObjectId>(); 
             // Associative loops refer to curves by ObjectId, so each exploded curve is cloned into
             // the region's owner space first; the exploded curve itself is then disposed.
-            foreach (Curve c in curves) { var cc = (Curve)c.Clone(); c.Dispose(); ms.AppendEntity(cc); tr.AddNewlyCreatedDBObject(cc, true); curveIds.Add(cc.ObjectId); }
+            foreach (Curve c in curves) { var cc = (Curve)c.Clone(); c.Dispose(); ownerSpace.AppendEntity(cc); tr.AddNewlyCreatedDBObject(cc, true); curveIds.Add(cc.ObjectId); }
             var loops = JoinCurvesByLoop(tr, curveIds);
             foreach (var loop in loops) { h.AppendLoop(HatchLoopTypes.Default, loop); }
             h.EvaluateHatch(true);
@@ -372,7 +372,7 @@ namespace RegionToolkit
                     // Curves are cloned so the temporary region is built from objects outside the
                     // database, leaving the boundary curves untouched.
                     if (tr.GetObject(id, OpenMode.ForRead) is Curve c)
-                        tmp.Add(((Curve)c.Clone()) as DBObject);
+                        tmp.Add(c.Clone() as DBObject);
                 }
                 DBObjectCollection regs = Region.CreateFromCurves(tmp);
                 foreach (DBObject o in tmp) o.Dispose();

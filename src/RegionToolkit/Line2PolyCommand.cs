@@ -111,7 +111,7 @@ namespace RegionToolkit
             ed.WriteMessage($"\n✅ LINES2POLY 完成，顶点数：{pl.NumberOfVertices}");
         }
 
-        // 1. 自动打断：放完全内存版
+        // 1. 自动打断
         static void AutoBreakAtIntersections(List<Curve> src)
         {
             // Split parameters are collected per curve in a set, so the same crossing reported
@@ -182,7 +182,7 @@ namespace RegionToolkit
             set.Add(t);
         }
 
-        // 2. 按下一段起点循环添加其他段线==核心方法，构建一个由线段组成的闭合循环。 == ！！！！警告：内存版（含断点提示+自动补线）！！！！
+        // 2. 按下一段起点循环添加其他段线==核心方法，构建一个由线段组成的闭合循环（含断点提示+自动补线）。
         static List<Curve> OrderCurvesIntoLoop(List<Curve> segs,
                                       Editor ed,
                                       Vector3d shift)   // 传入平移量
@@ -196,7 +196,7 @@ namespace RegionToolkit
             pool.Remove(loop[0]);
 
             // 所有绘图统一用的逆平移矩阵（原点系 → 原坐标）
-            Matrix3d ucsToWorld = Matrix3d.Displacement(-shift);
+            Matrix3d fromOrigin = Matrix3d.Displacement(-shift);
 
             while (pool.Count > 0)
             {
@@ -237,16 +237,16 @@ namespace RegionToolkit
                 }
 
                 // 补线失败 → 画红点（原坐标系）
-                Point3d humanPt = head.TransformBy(ucsToWorld);
+                Point3d drawingPt = head.TransformBy(fromOrigin);
                 using (Transaction tr = ed.Document.Database.TransactionManager.StartTransaction())
                 {
                     BlockTableRecord btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(ed.Document.Database), OpenMode.ForWrite);
-                    DBPoint pt = new DBPoint(humanPt) { ColorIndex = 1 };
+                    DBPoint pt = new DBPoint(drawingPt) { ColorIndex = 1 };
                     btr.AppendEntity(pt);
                     tr.AddNewlyCreatedDBObject(pt, true);
                     tr.Commit();
                 }
-                ed.WriteMessage($"\n❌ 断点：{humanPt}  (原图坐标，已放红点)");
+                ed.WriteMessage($"\n❌ 断点：{drawingPt}  (原图坐标，已放红点)");
                 return null;
             }
 
