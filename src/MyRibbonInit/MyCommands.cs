@@ -355,12 +355,12 @@ namespace MyRibbonInit
             _btnExtractLine = null;
 
             // ===== 面板1: 个数 =====
-            Autodesk.Windows.RibbonPanelSource featSource = new Autodesk.Windows.RibbonPanelSource();
-            featSource.Title = "个数";
-            Autodesk.Windows.RibbonPanel featPanel = new Autodesk.Windows.RibbonPanel();
-            featPanel.Source = featSource;
-            _tab.Panels.Add(featPanel);
-            featSource.Items.Add(NewBtn("统计个数", "TLDCOUNT"));
+            Autodesk.Windows.RibbonPanelSource countSource = new Autodesk.Windows.RibbonPanelSource();
+            countSource.Title = "个数";
+            Autodesk.Windows.RibbonPanel countPanel = new Autodesk.Windows.RibbonPanel();
+            countPanel.Source = countSource;
+            _tab.Panels.Add(countPanel);
+            countSource.Items.Add(NewBtn("统计个数", "TLDCOUNT"));
 
             // ===== 面板2: 长度 =====
             Autodesk.Windows.RibbonPanelSource linSource = new Autodesk.Windows.RibbonPanelSource();

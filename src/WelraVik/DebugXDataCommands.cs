@@ -63,10 +63,10 @@ namespace WelraVik
                 bool hasDict = !ent.ExtensionDictionary.IsNull && ent.ExtensionDictionary.IsValid;
                 if (hasDict)
                 {
-                    DBDictionary ns = tr.GetObject(ent.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
+                    DBDictionary dict = tr.GetObject(ent.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
                     // Count is the number of entries directly in the dictionary, not nested
                     // records.
-                    int cnt = ns != null ? ns.Count : 0;
+                    int cnt = dict != null ? dict.Count : 0;
                     ed.WriteMessage("\n[ExtDict] 存在，记录数：{0}", cnt);
                 }
                 else
@@ -134,15 +134,15 @@ namespace WelraVik
                 // ---------- 2. ExtensionDictionary ----------
                 if (!ent.ExtensionDictionary.IsNull && ent.ExtensionDictionary.IsValid)
                 {
-                    DBDictionary ns = tr.GetObject(ent.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
+                    DBDictionary dict = tr.GetObject(ent.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
                     sb.AppendLine("—— ExtensionDictionary ——");
-                    if (ns != null)
+                    if (dict != null)
                     {
-                        foreach (DBDictionaryEntry ent2 in ns)
+                        foreach (DBDictionaryEntry entry in dict)
                         {
                             // Value is an ObjectId, so its handle-like text is printed, not the
                             // stored object's contents.
-                            sb.AppendLine($"  Key: {ent2.Key} -> {ent2.Value}");
+                            sb.AppendLine($"  Key: {entry.Key} -> {entry.Value}");
                         }
                     }
                 }

@@ -27,8 +27,8 @@ namespace jw_auto_tool_v7
                 ed.WriteMessage("\n请选择要复制的对象。");
                 return;
             }
-            ObjectId[] originalIds0 = psr.Value.GetObjectIds();
-            if (originalIds0.Length == 0)
+            ObjectId[] originalIds = psr.Value.GetObjectIds();
+            if (originalIds.Length == 0)
             {
                 ed.WriteMessage("\n未选择任何对象。");
                 return;
@@ -58,7 +58,7 @@ namespace jw_auto_tool_v7
                 List<ObjectId> newIds = new List<ObjectId>();
 
                 // 4-A 遍历原选择
-                foreach (ObjectId oid in originalIds0)
+                foreach (ObjectId oid in originalIds)
                 {
                     // Originals are opened for write only when they themselves will be moved; in
                     // clone mode they stay read-only.

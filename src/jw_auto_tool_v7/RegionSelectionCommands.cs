@@ -152,11 +152,11 @@ namespace jw_auto_tool_v7
                         Autodesk.AutoCAD.DatabaseServices.Region rg = tr.GetObject(id, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Region;
                         if (rg != null)
                         {
-                            double areaCompare = rg.Area * unitToM2;
-                            totalArea += areaCompare;
+                            double area = rg.Area * unitToM2;
+                            totalArea += area;
 
                             if (id == regionId)
-                                currentArea = areaCompare;
+                                currentArea = area;
                         }
                     }
 
