@@ -47,7 +47,7 @@ namespace MyRibbonInit
                     }
                 }
             };
-            AppDomain.CurrentDomain.FirstChanceException += new EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs>(firstChanceHandler);
+            AppDomain.CurrentDomain.FirstChanceException += firstChanceHandler;
             // =========================================================
 
             RegionToolkit.LicenseChecker.Initialize();

@@ -120,8 +120,7 @@ namespace TL_HCD_Plugin
                             try
                             {
                                 // GetDistanceAtParameter 兼容各种曲线类型
-                                double len = cv.GetDistanceAtParameter(cv.EndParam);
-                                totalLen += len;
+                                totalLen += cv.GetDistanceAtParameter(cv.EndParam);
                             }
                             catch { /* 某些曲线可能获取长度失败，忽略 */ }
                         }

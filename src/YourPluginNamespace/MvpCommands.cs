@@ -146,8 +146,7 @@ namespace YourPluginNamespace
                 reg.SetDatabaseDefaults();
 
                 //—— 5. 将 Region 上移到基础底面标高 —— 
-                double zOffset = padThick;
-                reg.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, zOffset)));
+                reg.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, padThick)));
 
                 //—— 6. 直接拉伸成 3D 基础实体 ——
                 Solid3d baseSolid = new Solid3d();

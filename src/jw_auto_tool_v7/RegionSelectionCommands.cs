@@ -29,27 +29,27 @@ namespace jw_auto_tool_v7
             string unitLabel;
             // Only metric units are converted to square metres; inches, feet and anything else
             // report raw drawing-unit area with a matching label.
-            switch ((int)db.Insunits)
+            switch (db.Insunits)
             {
-                case (int)UnitsValue.Millimeters:
+                case UnitsValue.Millimeters:
                     unitLabel = "m²";
                     // Square millimetres to square metres: 1,000,000 mm² = 1 m², so 2,500,000 ×
                     // 0.000001 = 2.5.
                     unitToM2 = 0.000001;
                     break;
-                case (int)UnitsValue.Centimeters:
+                case UnitsValue.Centimeters:
                     unitLabel = "m²";
                     unitToM2 = 0.0001;
                     break;
-                case (int)UnitsValue.Meters:
+                case UnitsValue.Meters:
                     unitLabel = "m²";
                     unitToM2 = 1.0;
                     break;
-                case (int)UnitsValue.Inches:
+                case UnitsValue.Inches:
                     unitLabel = "in²";
                     unitToM2 = 1.0;
                     break;
-                case (int)UnitsValue.Feet:
+                case UnitsValue.Feet:
                     unitLabel = "ft²";
                     unitToM2 = 1.0;
                     break;
