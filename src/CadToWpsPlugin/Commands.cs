@@ -35,7 +35,7 @@ namespace CadToWpsPlugin
                 foreach (ObjectId id in lt)
                 {
                     LayerTableRecord ltr = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
-                    // Dependent layers are skipped here as in GrayAllEntities, so they never carry
+                    // Dependent layers are skipped here as in UnGrayAllEntities, so they never carry
                     // a backup.
                     if (ltr.IsDependent) continue;
                     if (!ltr.IsWriteEnabled) ltr.UpgradeOpen();
